@@ -1,7 +1,6 @@
 using ValtaTo.Core.Configuration;
 using ValtaTo.Core.Elements;
 using ValtaTo.Core.Resources;
-using ValtaTo.Core.Tools.Audio;
 
 namespace ValtaTo.Core.Processors;
 

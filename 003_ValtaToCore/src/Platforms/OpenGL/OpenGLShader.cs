@@ -1,7 +1,4 @@
 using OpenTK.Graphics.OpenGL;
-using OpenTK.Mathematics;
-using OpenTK.Windowing.Common;
-using OpenTK.Windowing.Desktop;
 using ValtaTo.Core.Logger;
 using ValtaTo.Core.Transitions;
 using System;

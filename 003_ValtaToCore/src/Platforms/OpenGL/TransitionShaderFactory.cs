@@ -1,4 +1,3 @@
-using OpenTK.Graphics.OpenGL4;
 using SkiaSharp;
 using System;
 using System.Linq;

@@ -12,7 +12,7 @@ public static class SubtitleAnimationFactory
 
         return options.Style switch
         {
-            SubtitleAnimationStyle.BounceScale or SubtitleAnimationStyle.Pop => new BounceScaleAnimation(options.DurationMs, options.BounceAmplitude),
+            SubtitleAnimationStyle.BounceScale or SubtitleAnimationStyle.Pop or SubtitleAnimationStyle.Bounce or SubtitleAnimationStyle.BounceSlide => new BounceScaleAnimation(options.DurationMs, options.BounceAmplitude),
             _ => null
         };
     }
