@@ -110,7 +110,7 @@ namespace ValtaTo.Command
             {
                 "error" => Log.LogLevel.Error,
                 "info" => Log.LogLevel.Info,
-                "warning" => Log.LogLevel.Warning,
+                "warning" => Log.LogLevel.Warn,
                 "debug" => Log.LogLevel.Debug,
                 _ => Log.LogLevel.Error
             };

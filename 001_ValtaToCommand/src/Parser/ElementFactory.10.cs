@@ -1,9 +1,5 @@
 using ValtaTo.Core.Elements;
 using ValtaTo.Core.Elements.Image;
-using ValtaTo.Core.Elements.Text;
-using ValtaTo.Core.Enums;
-using ValtaTo.Core.Models;
-using ValtaTo.Core.Shapes;
 using SkiaSharp;
 
 namespace ValtaTo.Command.Parser;

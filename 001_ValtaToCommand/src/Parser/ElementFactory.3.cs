@@ -6,18 +6,12 @@ using ValtaTo.Core.Configuration;
 using ValtaTo.Core.Elements;
 using ValtaTo.Core.Elements.Image;
 using ValtaTo.Core.Filters;
-using ValtaTo.Core.Scripting;
 using ValtaTo.Core.Transitions;
-using TextElement = ValtaTo.Core.Elements.Text.TextElement;
 
 namespace ValtaTo.Command.Parser
 {
     public partial class ElementFactory
     {
-        private VideoSettings _videoSettings;
-        private readonly FilterFactory _filterFactory;
-        private readonly SystemResourcesLoader _systemResourceLoader;
-
         /// <summary>
         /// Returns null when the element has no "filters" key, so callers can tell "no filters
         /// given" apart from an empty list.
@@ -28,9 +22,9 @@ namespace ValtaTo.Command.Parser
             var filters = new List<T>();
             foreach (var jObject in jsonElement.filters)
             {
-                // Entries for which the factory returns null are dropped, so the result may be
-                // shorter than the JSON array.
-                var filter = _filterFactory.GetFilter<T>(jObject);
+                // Entries for which the factory returns null or a filter other than T are dropped,
+                // so the result may be shorter than the JSON array.
+                var filter = _filterFactory.GetFilter(jObject) as T;
                 if (filter != null)
                 {
                     filters.Add(filter);

@@ -2,31 +2,15 @@ using System;
 using System.Linq;
 using ValtaTo.Command.Parser.Exceptions;
 using ValtaTo.Core;
-using ValtaTo.Core.Control;
-using ValtaTo.Core.Control.Key;
 using ValtaTo.Core.Elements;
 using ValtaTo.Core.Elements.Audio;
 using ValtaTo.Core.Elements.Image;
-using ValtaTo.Core.Elements.Text;
 using ValtaTo.Core.Filters;
-using ValtaTo.Core.Filters.Text;
-using ValtaTo.Core.Renderer;
-using ValtaTo.Core.Resource;
-using ValtaTo.Core.Resource.File;
-using ValtaTo.Core.Resource.File.Animation;
-using ValtaTo.Core.Resource.File.Audio;
-using ValtaTo.Core.Resource.File.Font;
-using ValtaTo.Core.Resource.File.Image;
-using ValtaTo.Core.Resource.File.Image.Gif;
-using ValtaTo.Core.Resource.File.Image.Lut;
-using ValtaTo.Core.Resource.File.Video;
 using ValtaTo.Core.Tools.Image;
 using ValtaTo.Core.Transitions;
-using ValtaTo.Core.Transitions.Scene;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using Topten.RichTextKit;
-using VerticalAlignment = ValtaTo.Core.Filters.Text.VerticalAlignment;
 
 namespace ValtaTo.Command.Parser
 {
@@ -61,9 +45,9 @@ namespace ValtaTo.Command.Parser
                         Filters = this.ParseFilters<ImageFilter>(transitionResource),
                         Transform = this.ParseTransform(transitionResource),
                         Opacity = (float)(transitionResource.opacity ?? 1.0f),
-                        CropTool = this.ParseCrop(transitionResource),
-                        ZoomTool = this.ParseZoom(transitionResource),
-                        FlipTool = this.ParseFlip(transitionResource),
+                        CropTool = ParseCrop(transitionResource),
+                        ZoomTool = ParseZoom(transitionResource),
+                        FlipTool = ParseFlip(transitionResource),
                         GreenScreenTool = this.ParseGreenScreen(transitionResource),
                     };
                     return imageTransitionResource;
@@ -94,9 +78,9 @@ namespace ValtaTo.Command.Parser
                         Filters = this.ParseFilters<ImageFilter>(transitionResource),
                         Transform = this.ParseTransform(transitionResource),
                         Opacity = (float)(transitionResource.opacity ?? 1.0f),
-                        CropTool = this.ParseCrop(transitionResource),
-                        ZoomTool = this.ParseZoom(transitionResource),
-                        FlipTool = this.ParseFlip(transitionResource),
+                        CropTool = ParseCrop(transitionResource),
+                        ZoomTool = ParseZoom(transitionResource),
+                        FlipTool = ParseFlip(transitionResource),
                         GreenScreenTool = this.ParseGreenScreen(transitionResource),
                     };
                     return backgroundTransitionResource;

@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using ValtaTo.Core.Animations;
 using ValtaTo.Core.Configuration;
-using ValtaTo.Core.Objects;
 using ValtaTo.Command.Parser.Util;
-using ValtaTo.Command.Windows;
 
 namespace ValtaTo.Command.Parser;
 

@@ -6,11 +6,6 @@ namespace ValtaTo.Command.Parser;
 
 public partial class ElementFactory
 {
-    /// <summary>
-    /// Must be assigned before ParseTransform runs, since every percentage is converted against it.
-    /// </summary>
-    private VideoSettings _videoSettings = null!;
-
     private ValtaTo.Core.Elements.Transform ParseTransform(dynamic jsonElement)
     {
         // Missing x or y means 0 percent; a missing width or height means 100 percent of the video

@@ -1,5 +1,4 @@
 using ValtaTo.Core;
-using ValtaTo.Core.Element;
 using ValtaTo.Core.Tools;
 using ValtaTo.Core.Tools.Image;
 

@@ -5,9 +5,6 @@ namespace ValtaTo.Command.Parser;
 
 public partial class ElementFactory
 {
-    private VideoSettings _videoSettings;
-    private readonly ValtaTo.Command.Loaders.SystemResourcesLoader _systemResourceLoader;
-
     /// <summary>
     /// Only the first "flip" entry in the filter list counts; later ones are ignored. Returns null
     /// when there is no filters key or no flip entry.

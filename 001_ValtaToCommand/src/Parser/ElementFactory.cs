@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using ValtaTo.Command.Loaders;
-using ValtaTo.Command.Models;
-using ValtaTo.Command.Models.Filters;
 using ValtaTo.Core.Configuration;
 
 namespace ValtaTo.Command.Parser;

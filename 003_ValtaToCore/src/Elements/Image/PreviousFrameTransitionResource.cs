@@ -10,16 +10,16 @@ public class PreviousFrameTransitionResource : TransitionResource
     
     /// <summary>
     /// The first frame seen is captured once and returned for every later call, so it stays frozen
-    /// for the whole transition.
+    /// for the whole transition. Each call returns a copy, which the caller disposes.
     /// </summary>
     public override SKImage GetImage(Context context, SKCanvas canvas, TimeSpan currentTimestamp, TimeSpan deltaTime)
     {
         if (_previousFrame == null)
         {
-            _previousFrame = context.CurrentSnapshot();
+            _previousFrame = SKImage.FromPixelCopy(context.CurrentSnapshot().PeekPixels());
         }
 
-        return _previousFrame;
+        return SKImage.FromPixelCopy(_previousFrame.PeekPixels());
     }
 
     public override void Dispose()

@@ -22,13 +22,13 @@ public class FlipTool : ITool
             case FlipDirection.Vertical:
                 // Scaling about the vertical midpoint keeps the image in the same area after the
                 // flip.
-                canvas.Scale(1, -1, 0, transform.Height / 2);
+                canvas.Scale(1, -1, 0, transform.Y + transform.Height / 2);
                 break;
             case FlipDirection.Horizontal:
-                canvas.Scale(-1, 1, transform.Width / 2, 0);
+                canvas.Scale(-1, 1, transform.X + transform.Width / 2, 0);
                 break;
             case FlipDirection.HorizontalVertical:
-                canvas.Scale(-1, -1, transform.Width / 2, transform.Height / 2);
+                canvas.Scale(-1, -1, transform.X + transform.Width / 2, transform.Y + transform.Height / 2);
                 break;
         }
     }
