@@ -346,7 +346,7 @@ static int StartRecording(RecordingSettings s)
         ulong encoderUid = CreateVideoEncoder(obs, s);
 
         // Configure the audio encoder on track1 for channel 1
-        obs.ConfigureAudioTrack(s.ABitrate, "track1", channel: 1);
+        obs.ConfigureAudioTrack(s.ABitrate, "track1", mixerIndex: 1);
         uint recordingTracks = 0x1; // mix=0 → track1 encoder stream
 
         // Create recording
@@ -665,7 +665,7 @@ static CaptureResult CreateCaptureSource(ObsClient obs, RecordingSettings s)
     {
         bool byExe = !string.IsNullOrEmpty(s.Executable);
         WindowFinder.CapturedWindow win = byExe
-            ? WindowFinder.FindByExecutable(s.Executable!, s.Debug, retries: 15, retryDelayMs: 2000)
+            ? WindowFinder.FindByExecutable(s.Executable!, s.Debug, attempts: 15, retryDelayMs: 2000)
             : WindowFinder.FindByTitle(s.WindowTitle!, s.Debug);
         string token = win.ToObsToken();
         int priority = byExe ? 2 : 1;

@@ -30,6 +30,8 @@ internal enum ExitCode
     DiskFull = 31,
     RecordingError = 32,
     OutputPathNotWritable = 33,
+    SignalTimeout = 34,
+    StopTimeout = 35,
 
     // 40-49: recorder process itself
     EngineCrashed = 40,
