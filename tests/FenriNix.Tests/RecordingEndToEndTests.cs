@@ -45,7 +45,7 @@ public class RecordingEndToEndTests
         Directory.Delete(home, recursive: true);
     }
 
-    private static string Run(string program, params string[] args)
+    internal static string Run(string program, params string[] args)
     {
         using Process process = Process.Start(new ProcessStartInfo(program, args)
         {
@@ -59,7 +59,7 @@ public class RecordingEndToEndTests
         return stdout;
     }
 
-    private static string FindRepoRoot()
+    internal static string FindRepoRoot()
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Welmera.sln")))
