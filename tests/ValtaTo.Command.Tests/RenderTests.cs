@@ -10,7 +10,7 @@ namespace ValtaTo.Command.Tests;
 public class RenderTests
 {
     private static readonly string RepoRoot = FindRepoRoot();
-    private static readonly string FfmpegFolder = Path.Combine(RepoRoot, "stubs", "ffmpeg");
+    internal static readonly string FfmpegFolder = Path.Combine(RepoRoot, "stubs", "ffmpeg");
 
     [Fact]
     public void RendersConfigToMp4WithProgress()
@@ -106,13 +106,13 @@ public class RenderTests
 
     private static (int R, int G, int B) Pixel(byte[] rgb, int index) => (rgb[index * 3], rgb[index * 3 + 1], rgb[index * 3 + 2]);
 
-    private static void AssertColor(byte[] rgb, int index, int r, int g, int b)
+    internal static void AssertColor(byte[] rgb, int index, int r, int g, int b)
     {
         var p = Pixel(rgb, index);
         Assert.True(Math.Abs(p.R - r) < 16 && Math.Abs(p.G - g) < 16 && Math.Abs(p.B - b) < 16, $"pixel {p} expected {r},{g},{b}");
     }
 
-    private static (int, string, string) RunProgram(params string[] args)
+    internal static (int, string, string) RunProgram(params string[] args)
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "ValtaTo.Command.dll");
         return Run("dotnet", new[] { dll }.Concat(args).ToArray());
@@ -124,7 +124,7 @@ public class RenderTests
         return (exitCode, stdout, stderr);
     }
 
-    private static (int, string, string, byte[]) RunRaw(string file, params string[] args)
+    internal static (int, string, string, byte[]) RunRaw(string file, params string[] args)
     {
         var startInfo = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);
