@@ -7,7 +7,7 @@ namespace FFMediaToolkit;
 /// <summary>
 /// Loads the FFmpeg libraries (libavcodec.so.61 and the others of FFmpeg 7.1) from <see cref="FFmpegPath"/>.
 /// </summary>
-public static class FFmpegLoader
+public static unsafe class FFmpegLoader
 {
     private static bool _loaded;
 
@@ -42,5 +42,19 @@ public static class FFmpegLoader
         // Like the package, FFmpeg itself prints only errors (on stderr).
         ffmpeg.av_log_set_level(ffmpeg.AV_LOG_ERROR);
         _loaded = true;
+    }
+
+    /// <summary>
+    /// Frees a stream's codec context, frame and packet, leaving each pointer null, so a second
+    /// call does nothing.
+    /// </summary>
+    internal static void FreeCodec(ref AVCodecContext* codec, ref AVFrame* frame, ref AVPacket* packet)
+    {
+        fixed (AVCodecContext** c = &codec)
+            ffmpeg.avcodec_free_context(c);
+        fixed (AVFrame** f = &frame)
+            ffmpeg.av_frame_free(f);
+        fixed (AVPacket** p = &packet)
+            ffmpeg.av_packet_free(p);
     }
 }

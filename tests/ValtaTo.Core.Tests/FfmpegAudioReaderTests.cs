@@ -20,15 +20,22 @@ public sealed class FfmpegAudioReaderTests : IDisposable
 
     public FfmpegAudioReaderTests()
     {
-        // The FFmpeg 7.1 libraries are linked into stubs/ffmpeg at the repository root.
+        VideoEditor.Init(FfmpegFolder());
+        WriteWav(_wav);
+    }
+
+    /// <summary>
+    /// stubs/ffmpeg at the repository root: the FFmpeg 7.1 libraries and the ffmpeg wrapper.
+    /// </summary>
+    internal static string FfmpegFolder()
+    {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "ffmpeg")))
         {
             dir = dir.Parent!;
         }
 
-        VideoEditor.Init(Path.Combine(dir.FullName, "stubs", "ffmpeg"));
-        WriteWav(_wav);
+        return Path.Combine(dir.FullName, "stubs", "ffmpeg");
     }
 
     public void Dispose() => File.Delete(_wav);

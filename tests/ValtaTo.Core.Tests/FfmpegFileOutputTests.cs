@@ -26,14 +26,7 @@ public sealed class FfmpegFileOutputTests : IDisposable
 
     public FfmpegFileOutputTests()
     {
-        // The FFmpeg 7.1 libraries and the ffmpeg wrapper are in stubs/ffmpeg at the repository root.
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "ffmpeg")))
-        {
-            dir = dir.Parent!;
-        }
-
-        var ffmpegPath = Path.Combine(dir.FullName, "stubs", "ffmpeg");
+        var ffmpegPath = FfmpegAudioReaderTests.FfmpegFolder();
         _ffmpeg = Path.Combine(ffmpegPath, "ffmpeg");
         VideoEditor.Init(ffmpegPath);
     }

@@ -95,15 +95,7 @@ public sealed unsafe class VideoStream : IDisposable
 
     public void Dispose()
     {
-        var codec = _codec;
-        ffmpeg.avcodec_free_context(&codec);
-        _codec = null;
-        var frame = _frame;
-        ffmpeg.av_frame_free(&frame);
-        _frame = null;
-        var packet = _packet;
-        ffmpeg.av_packet_free(&packet);
-        _packet = null;
+        FFmpegLoader.FreeCodec(ref _codec, ref _frame, ref _packet);
         ffmpeg.sws_freeContext(_sws);
         _sws = null;
     }

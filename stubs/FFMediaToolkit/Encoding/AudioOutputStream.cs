@@ -83,15 +83,7 @@ public sealed unsafe class AudioOutputStream
 
     internal void Free()
     {
-        var codec = _codec;
-        ffmpeg.avcodec_free_context(&codec);
-        _codec = null;
-        var frame = _frame;
-        ffmpeg.av_frame_free(&frame);
-        _frame = null;
-        var packet = _packet;
-        ffmpeg.av_packet_free(&packet);
-        _packet = null;
+        FFmpegLoader.FreeCodec(ref _codec, ref _frame, ref _packet);
         ffmpeg.av_audio_fifo_free(_fifo);
         _fifo = null;
     }
