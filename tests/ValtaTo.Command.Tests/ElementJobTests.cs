@@ -95,17 +95,31 @@ public class ElementJobTests : IDisposable
               { "type": "bleep", "mode": "mute", "ranges": [ { "from": 200, "to": 400 } ] },
               { "type": "bleep", "frequency": 3000, "gain": 0.1, "ranges": [ { "from": 600, "to": 800 } ] } ] }
             """, $$"""{ "type": "audioAsset", "id": "t", "path": "{{tone}}" }""");
-        var (_, _, _, bytes) = RenderTests.RunRaw(Ffmpeg, "-loglevel", "error", "-i", output, "-f", "f32le", "-ac", "1", "-ar", "48000", "-");
-        var samples = new float[bytes.Length / 4];
-        Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 4);
-        float[] Window(double from) => samples.Skip((int)(from * 48000)).Take(4800).ToArray();
-        double Rms(float[] s) => Math.Sqrt(s.Average(x => x * x));
+        var samples = Samples(output);
+        float[] Window(double from) => ElementJobTests.Window(samples, from);
         double Frequency(float[] s) => Enumerable.Range(1, s.Length - 1).Count(i => s[i - 1] < 0 != s[i] < 0) * 10 / 2.0;
 
         Assert.InRange(Rms(Window(0.05)), 0.035, 0.055);
         Assert.InRange(Rms(Window(0.25)), 0, 0.002);
         Assert.InRange(Frequency(Window(0.65)), 2700, 3300);
         Assert.InRange(Frequency(Window(0.85)), 400, 480);
+    }
+
+    [Fact]
+    public void AudioTrackAtFractionalSpeedSoundsToTheEndOfItsElement()
+    {
+        // A 3 s source fills 2 s at 1.5x and 4 s at 0.75x.
+        var tone = Path.Combine(_dir, "tone.wav");
+        Generate("-f", "lavfi", "-i", "sine=frequency=880:sample_rate=48000:duration=3", "-ac", "2", tone);
+
+        var samples = Samples(Render("""
+            { "type": "audioTrack", "layerId": "a", "resourceId": "t", "from": 0, "to": 2000, "playbackSpeed": 1.5 },
+            { "type": "audioTrack", "layerId": "a", "resourceId": "t", "from": 2000, "to": 6000, "playbackSpeed": 0.75 }
+            """, $$"""{ "type": "audioAsset", "id": "t", "path": "{{tone}}" }"""));
+
+        // The tone at the generator's RMS 0.088 in the last tenth of a second of each element.
+        Assert.InRange(Rms(Window(samples, 1.85)), 0.07, 0.1);
+        Assert.InRange(Rms(Window(samples, 5.85)), 0.07, 0.1);
     }
 
     [Fact]
@@ -225,6 +239,21 @@ public class ElementJobTests : IDisposable
         var (exitCode, _, stderr, _) = RenderTests.RunRaw(Ffmpeg, new[] { "-loglevel", "error", "-y" }.Concat(args).ToArray());
         Assert.True(exitCode == 0, stderr);
     }
+
+    /// <summary>
+    /// The output's sound as mono 48 kHz samples.
+    /// </summary>
+    private static float[] Samples(string output)
+    {
+        var (_, _, _, bytes) = RenderTests.RunRaw(Ffmpeg, "-loglevel", "error", "-i", output, "-f", "f32le", "-ac", "1", "-ar", "48000", "-");
+        var samples = new float[bytes.Length / 4];
+        Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 4);
+        return samples;
+    }
+
+    private static float[] Window(float[] samples, double from) => samples.Skip((int)(from * 48000)).Take(4800).ToArray();
+
+    private static double Rms(float[] s) => Math.Sqrt(s.Average(x => x * x));
 
     private static byte[][] Frames(string video) =>
         RenderTests.RunRaw(Ffmpeg, "-loglevel", "error", "-i", video, "-f", "rawvideo", "-pix_fmt", "rgb24", "-").Item4.Chunk(Width * Height * 3).ToArray();

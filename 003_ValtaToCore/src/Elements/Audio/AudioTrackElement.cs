@@ -21,6 +21,11 @@ namespace ValtaTo.Core.Elements.Audio
         private TimeSpan _startFrom;
         private TimeSpan _currentTimestamp;
 
+        /// <summary>
+        /// Source time to read up to; grows by timeline time scaled by speed each call.
+        /// </summary>
+        private TimeSpan _targetTimestamp;
+
         private float _playbackSpeed;
         private bool RequiresPlaybackSpeedAdjustments => _playbackSpeed != 1f;
 
@@ -78,7 +83,7 @@ namespace ValtaTo.Core.Elements.Audio
                     InitializeSonics(sampleRate, context.Configuration.Audio.Channels);
                 }
 
-                return ProcessWithAdjustedPlaybackSpeed(_reader, sampleRate, deltaTime);
+                return ProcessWithAdjustedPlaybackSpeed(_reader, context.Configuration.Audio, deltaTime);
             }
 
             TimeSpan nextTimestamp = NextSourceTimestamp(sampleRate);
@@ -112,16 +117,17 @@ namespace ValtaTo.Core.Elements.Audio
             return _startFrom + TimeSpan.FromTicks((_sourceSamplesRead * TimeSpan.TicksPerSecond) / sampleRate);
         }
 
-        private AudioFrame ProcessWithAdjustedPlaybackSpeed(IAudioReader reader, int sampleRate, TimeSpan deltaTime)
+        private AudioFrame ProcessWithAdjustedPlaybackSpeed(IAudioReader reader, AudioSettings audio, TimeSpan deltaTime)
         {
+            int sampleRate = audio.SampleRate;
             AudioFrame frame = default;
             // Timeline time scaled by speed, e.g. a 20 ms frame at speed 2 targets 40 ms of
             // source.
-            TimeSpan targetTimestamp = _currentTimestamp + deltaTime * _playbackSpeed;
+            _targetTimestamp += deltaTime * _playbackSpeed;
 
             // As the playback speed may not increase the number of processed samples in unison with the current timestamp,
             // it must be assured that enough samples are being processed to keep up with target timestamp.
-            while (_currentTimestamp < targetTimestamp)
+            while (_currentTimestamp < _targetTimestamp)
             {
                 TimeSpan nextTimestamp = NextSourceTimestamp(sampleRate);
 
@@ -143,7 +149,8 @@ namespace ValtaTo.Core.Elements.Audio
 
             // Only post-speed filters run here; the output is no longer aligned with a source
             // position, so Zero is passed.
-            frame = ReadFromWindowFunction(frame.NumChannels, frame.NumSamples);
+            // Sized from the settings, as a call below speed 1 may read no source frame.
+            frame = ReadFromWindowFunction(audio.Channels, audio.SamplesPerFrame);
             ApplyAudioFilters(frame, TimeSpan.Zero, sampleRate, false);
 
             return frame;
