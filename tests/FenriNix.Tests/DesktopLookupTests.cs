@@ -50,14 +50,7 @@ public class DesktopLookupTests
 
     private static string XWinInfo(IntPtr window)
     {
-        using Process process = Process.Start(new ProcessStartInfo("xwininfo", new[] { "-id", window.ToString() })
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        Task<string> stderr = process.StandardError.ReadToEndAsync();
-        string stdout = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return stdout + stderr.Result;
+        var (_, stdout, stderr) = RecordingEndToEndTests.Capture("xwininfo", "-id", window.ToString());
+        return stdout + stderr;
     }
 }

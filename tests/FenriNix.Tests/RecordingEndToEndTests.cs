@@ -47,6 +47,13 @@ public class RecordingEndToEndTests
 
     internal static string Run(string program, params string[] args)
     {
+        var (exitCode, stdout, stderr) = Capture(program, args);
+        Assert.True(exitCode == 0, $"{program} failed: {stderr}");
+        return stdout;
+    }
+
+    internal static (int ExitCode, string Stdout, string Stderr) Capture(string program, params string[] args)
+    {
         using Process process = Process.Start(new ProcessStartInfo(program, args)
         {
             RedirectStandardOutput = true,
@@ -55,8 +62,7 @@ public class RecordingEndToEndTests
         Task<string> stderr = process.StandardError.ReadToEndAsync();
         string stdout = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{program} failed: {stderr.Result}");
-        return stdout;
+        return (process.ExitCode, stdout, stderr.Result);
     }
 
     internal static string FindRepoRoot()
