@@ -736,11 +736,14 @@ static bool WaitForStopRequest(ObsClient obs, ulong recordingUid, bool debug)
 {
     using var stop = new ManualResetEventSlim(false);
 
-    Console.CancelKeyPress += (_, e) =>
+    // Released before the event, so Ctrl+C after the wait (during the stop wait) is no longer
+    // cancelled and ends the program.
+    using var cancelKey = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+        System.Runtime.InteropServices.PosixSignal.SIGINT, e =>
     {
         e.Cancel = true;
         stop.Set();
-    };
+    });
 
     var inputThread = new System.Threading.Thread(() =>
     {

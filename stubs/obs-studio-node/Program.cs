@@ -117,7 +117,7 @@ internal sealed class Engine
                 return Reply(Ok);
             }
             case "Video.RemoveVideoContext":
-                Remove<VideoContext>(a[0].UInt32Val);
+                Remove<VideoContext>(a[0].UInt64Val);
                 return Reply(Ok);
             case "Audio.SetAudioContext":
                 _audio = (a[0].UInt32Val, a[1].UInt32Val);

@@ -38,6 +38,8 @@ public class RecorderJobTests : IDisposable
         AssertRecorded(run);
         Assert.Equal(warning, run.Stderr.Trim());
         Assert.Contains("monitor_capture, capture-source, {\"monitor\":0,\"method\":2,\"monitor_id\":\"\\\\\\\\?\\\\DISPLAY#XRANDR#", run.Log);
+        // The video context is removed by the 64-bit uid it was created under.
+        Assert.Matches(@"Video::RemoveVideoContext\(\d+\) -> 0\n", run.Log);
     }
 
     [Theory]

@@ -195,9 +195,7 @@ internal class ObsClient : IDisposable
 
     public void RemoveVideoContext(ulong uid)
     {
-        // Only the low 32 bits of the uid are sent here, while other calls send the full 64-bit
-        // value.
-        CallOsn("Video", "RemoveVideoContext", IpcValue.FromUInt32((uint)uid));
+        CallOsn("Video", "RemoveVideoContext", IpcValue.FromUInt64(uid));
     }
 
     // ---- Display ----------------------------------------------------------
