@@ -60,7 +60,7 @@ namespace ValtaTo.Command
                             
                             // The encoder name passed here replaces the libx264 default in
                             // FfmpegCliOutput.
-                            var output = new FfmpegCliOutput(outputPath, ffmpegPath, context.Configuration.Video, context.Configuration.Audio, "h264_mf");
+                            using var output = new FfmpegCliOutput(outputPath, ffmpegPath, context.Configuration.Video, context.Configuration.Audio, "h264_mf");
                             
                             using var videoEditor = new VideoEditor(context);
                             

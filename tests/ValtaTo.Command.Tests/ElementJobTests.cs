@@ -65,6 +65,24 @@ public class ElementJobTests : IDisposable
     }
 
     [Fact]
+    public void TextShadowBrightensWithAnOpacityFadeIn()
+    {
+        // Two full blocks fading in from opacity 0.1 to 1, with a sharp green shadow 30 px to the right.
+        var frame = Frames(Render("""
+            { "type": "text", "layerId": "a", "resourceId": "font", "from": 0, "to": 1000, "text": "\u2588\u2588", "color": "#FFFFFF",
+              "x": 5, "y": 10, "opacity": 0.1, "shadowColor": "#00FF00", "shadowOffsetX": 30,
+              "animation": { "duration": 1000, "parameters": [ { "parameter": "opacity", "function": "linear",
+                "keyframes": [ { "time": 0.3, "value": 1 } ] } ] } }
+            """, """
+            { "type": "fontAsset", "id": "font", "font": "Test Mono", "fontStyle": "normal", "fontSize": 20,
+              "path": "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf" }
+            """))[8];
+
+        AssertColor(frame, 15, 16, 255, 255, 255);
+        AssertColor(frame, 45, 16, 0, 255, 0);
+    }
+
+    [Fact]
     public void VideoTrackShowsTheSourceTimeOfStartFromAndSpeed()
     {
         var video = Path.Combine(_dir, "rbg.mp4");
@@ -184,11 +202,16 @@ public class ElementJobTests : IDisposable
         var frames = Frames(Render("""
             { "type": "background", "layerId": "a", "from": 0, "to": 1000, "color": "#FFFFFF", "opacity": 0,
               "animation": { "duration": 1000, "parameters": [ { "parameter": "opacity", "function": "easeInQuad",
-                "keyframes": [ { "time": 1, "value": 1 } ] } ] } }
+                "keyframes": [ { "time": 1, "value": 1 } ] } ] } },
+            { "type": "background", "layerId": "b", "from": 0, "to": 1000, "color": "#FF0000", "x": 75, "width": 25,
+              "animation": { "duration": 1000, "parameters": [ { "parameter": "x", "function": "linear",
+                "keyframes": [ { "time": 1, "value": 75 } ] } ] } }
             """));
 
         AssertColor(frames[0], 32, 18, 0, 0, 0);
         AssertColor(frames[5], 32, 18, 64, 64, 64);
+        // The x curve starts at the element's 75 %, in pixels like its keyframe, so the red box stays put.
+        AssertColor(frames[0], 56, 18, 255, 0, 0);
     }
 
     [Theory]

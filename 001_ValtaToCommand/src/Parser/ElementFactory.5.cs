@@ -62,13 +62,22 @@ public partial class ElementFactory
 
             // With no keyframe at time 0, a start keyframe is added from the element's own
             // property value, so the curve has a value from the beginning. Opacity falls back to 1
-            // and other properties to 0 when the element omits the property.
+            // and other properties to 0 when the element omits the property; x, y, width and
+            // height are converted to pixels like the keyframes above.
             if (!hasNulled)
             {
                 if (param == "opacity")
                     keyframesList.Add(new Keyframe(0, (float)(jsonElement[param] ?? 1)));
                 else
-                    keyframesList.Add(new Keyframe(0, (float)(jsonElement[param] ?? 0)));
+                {
+                    var start = (float)(jsonElement[param] ?? 0);
+                    keyframesList.Add(new Keyframe(0, param switch
+                    {
+                        "x" or "width" => PercentageConverter.From(videoSettings.Width, start),
+                        "y" or "height" => PercentageConverter.From(videoSettings.Height, start),
+                        _ => start
+                    }));
+                }
             }
 
             var func = (string)parameter.function;
