@@ -112,4 +112,16 @@ public sealed class FfmpegFileOutputTests : IDisposable
             Assert.InRange(rms, 0.05, 0.2);
         }
     }
+
+    [Fact]
+    public void AFrameThatCannotBeWrittenFailsTheCall()
+    {
+        // An image decoded lazily from PNG data has no raster pixels to hand to the encoder.
+        using var bitmap = new SKBitmap(48, 64);
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        using var image = SKImage.FromEncodedData(png);
+        using var fileOutput = new FfmpegFileOutput(Path.Combine(_folder, "lazy.mp4"), new VideoSettings(30, 48, 64, SKColors.Black), Audio);
+
+        Assert.ThrowsAny<Exception>(() => fileOutput.OnVideoFrame(image, TimeSpan.Zero));
+    }
 }

@@ -35,7 +35,7 @@ public class PositionedBackgroundElement : ImageElement, ITransformable, IAnimat
 
         // A new paint is built every frame because colour and opacity may change, e.g. opacity
         // 0.25 gives alpha 63.
-        var paint = new SKPaint{Style = SKPaintStyle.Fill, Color = _opacity < 1 ? _color.WithAlpha((byte)(255 * _opacity)) : _color};
+        using var paint = new SKPaint{Style = SKPaintStyle.Fill, Color = _opacity < 1 ? _color.WithAlpha((byte)(255 * _opacity)) : _color};
 
         // Rotation is applied to the canvas around the pivot and is not undone here.
         if (Transform.Rotation != 0)
@@ -44,7 +44,7 @@ public class PositionedBackgroundElement : ImageElement, ITransformable, IAnimat
         }
 
         // The corner radius is used for both axes of the rounding.
-        var rect = new SKRoundRect(SKRect.Create(Transform.X, Transform.Y, Transform.Width, Transform.Height), _cornerRadius);
+        using var rect = new SKRoundRect(SKRect.Create(Transform.X, Transform.Y, Transform.Width, Transform.Height), _cornerRadius);
         canvas.DrawRoundRect(rect, paint);
     }
 

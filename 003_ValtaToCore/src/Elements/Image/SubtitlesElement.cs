@@ -621,7 +621,7 @@ public class SubtitlesElement : ImageElement, ITransformable, IUsesMultipleResou
         _backgroundPaint.Style = SKPaintStyle.Fill;
         _backgroundPaint.Color = _options.BackgroundColor ?? SKColor.Empty;
 
-        var rectangle = CalculateRectangleArea(GetTextContentBounds(), pivotPoint, _options.PaddingX,
+        using var rectangle = CalculateRectangleArea(GetTextContentBounds(), pivotPoint, _options.PaddingX,
             _options.PaddingY, _options.BorderRadius);
 
         canvas.DrawPath(rectangle, _backgroundPaint);
@@ -666,7 +666,7 @@ public class SubtitlesElement : ImageElement, ITransformable, IUsesMultipleResou
         var baseColor = HighlightOptions.BackgroundColor ?? SKColor.Empty;
         _highlightPaint.Color = baseColor.WithAlpha((byte)(baseColor.Alpha * highlightOpacity));
 
-        var rectangle = CalculateRectangleArea(highlightArea, pivotPoint, HighlightOptions.PaddingX,
+        using var rectangle = CalculateRectangleArea(highlightArea, pivotPoint, HighlightOptions.PaddingX,
             HighlightOptions.PaddingY, HighlightOptions.BorderRadius);
 
         canvas.DrawPath(rectangle, _highlightPaint);

@@ -174,9 +174,9 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
             return;
         }
 
-        // Only the bounds invalidate the cache. A colour, offset or blur change at the same bounds
-        // keeps the old image.
-        if (_shadowImage == null || bounds != _shadowBounds)
+        // The bounds, or an opacity above the captured one, invalidate the cache, since a capture
+        // can only be dimmed. A colour, offset or blur change at the same bounds keeps the old image.
+        if (_shadowImage == null || bounds != _shadowBounds || Opacity > _shadowCaptureOpacity)
         {
             var shadowPaint = new SKPaint
             {
@@ -301,6 +301,7 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
         // same frame.
         if (_transformChanged || _borderRectanglePath == null)
         {
+            _borderRectanglePath?.Dispose();
             _borderRectanglePath = CalculateRectangleArea();
             _transformChanged = false;
         }

@@ -67,6 +67,7 @@ namespace ValtaTo.Core.Elements.Image
             if (fromFrame == null)
             {
                 // The from side is required; without it the frame is left untouched.
+                currentFrame?.Dispose();
                 return;
             }
 
@@ -81,6 +82,8 @@ namespace ValtaTo.Core.Elements.Image
 
             if (toFrame == null)
             {
+                fromFrame.Dispose();
+                currentFrame?.Dispose();
                 return;
             }
 

@@ -77,9 +77,10 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
                         ImagePixelFormat.Rgba32, 
                         image.Width, image.Height), timestamp); 
             }
-            catch
+            finally
             {
-                // Ignored
+                // A failure reaches the caller; the pixel map is released either way.
+                pmap?.Dispose();
             }
         }
 

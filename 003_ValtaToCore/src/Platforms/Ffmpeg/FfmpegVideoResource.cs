@@ -165,6 +165,7 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 	private SKImage OrientImage(SKImage source)
 	{
 		_resizeCanvas!.DrawImage(source, 0, 0);
+		source.Dispose();
 		var skData = SKData.Create(_resizeCache!.GetPixels(), _resizeCache.ByteCount);
 		return SKImage.FromPixels(new SKImageInfo(_resizeCache.Width, _resizeCache.Height, SKColorType.Rgba8888), skData);
 	}
@@ -184,7 +185,8 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 
 	private void PrepareRotationSurfaces()
 	{
-		var rotation = MathF.Abs((float)_videoStream!.Info.Rotation);
+		// Brought into [0, 360), so a negative angle keeps its direction, e.g. -90 becomes 270.
+		var rotation = (float)((_videoStream!.Info.Rotation % 360 + 360) % 360);
 		// Quarter turns swap width and height, so the target bitmap is allocated transposed; other
 		// angles leave the frame unrotated.
 		if (rotation == 90f || rotation == 270f) {
@@ -227,6 +229,9 @@ public class FfmpegVideoResource : VideoResource, IDisposable
         _file = MediaFile.Open(_filePath, opts);
         if (!_file.HasVideo)
         {
+            // Cleared, so the next request opens the file again and throws the same error.
+            _file.Dispose();
+            _file = null;
             throw new Exception("Can't create video resource. Source file of resource " + Id + " doesn't have video stream.");
         }
 

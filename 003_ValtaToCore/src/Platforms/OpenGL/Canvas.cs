@@ -37,6 +37,7 @@ namespace ValtaTo.Core.Platforms.OpenGL
         public void Dispose()
         {
             _window.Close();
+            _window.Dispose();
         }
 
         public void OnUpdate()

@@ -30,8 +30,6 @@ namespace ValtaTo.Core.Platforms.OpenGL
             _handle = GL.CreateProgram();
             // Attach both shaders...
             GL.AttachShader(_handle, VertexShader);
-            // Compile failures are only logged by LoadShader, so a broken shader still gets
-            // attached and linked here.
             GL.AttachShader(_handle, FragmentShader);
             // And then link them together.
             GL.LinkProgram(_handle);
@@ -42,14 +40,6 @@ namespace ValtaTo.Core.Platforms.OpenGL
             GL.DetachShader(_handle, FragmentShader);
             GL.DeleteShader(VertexShader);
             GL.DeleteShader(FragmentShader);
-        }
-
-        /// <summary>
-        /// The finalizer runs on the GC thread, which has no current GL context.
-        /// </summary>
-        ~OpenGLShader()
-        {
-            GL.DeleteProgram(_handle);
         }
 
         public override void Dispose()
@@ -87,11 +77,16 @@ namespace ValtaTo.Core.Platforms.OpenGL
             int shader = GL.CreateShader(type);
             GL.ShaderSource(shader, shaderSource);
             GL.CompileShader(shader);
-            // A non-empty info log is treated as a failure, so warnings are logged as errors too.
+            // A non-empty info log is logged as an error, warnings too; only a failed compile throws.
             string infoLog = GL.GetShaderInfoLog(shader);
             if (!String.IsNullOrEmpty(infoLog))
             {
                 Log.Error($"Failed to compile shader {type}: {infoLog}");
+            }
+            GL.GetShader(shader, ShaderParameter.CompileStatus, out int compiled);
+            if (compiled == 0)
+            {
+                throw new InvalidOperationException($"Failed to compile shader {type}: {infoLog}");
             }
 
             return shader;

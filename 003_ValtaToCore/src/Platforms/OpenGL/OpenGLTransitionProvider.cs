@@ -213,6 +213,10 @@ namespace ValtaTo.Core.Platforms.OpenGL
             // After this the buffer can move, so images returned by Process must no longer be
             // used.
             _pixelBufferHandle.Free();
+            GL.DeleteVertexArray(_VAO);
+            GL.DeleteBuffer(_VBO);
+            GL.DeleteTexture(_fromTexture);
+            GL.DeleteTexture(_toTexture);
         }
     }
 }

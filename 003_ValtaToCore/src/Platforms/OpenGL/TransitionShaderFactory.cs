@@ -14,7 +14,7 @@ namespace ValtaTo.Core.Platforms.OpenGL
             #version 330 core
 
             layout (location = 0) in vec2 position;
-            varying vec2 _uv;
+            out vec2 _uv;
 
             void main() {
                 gl_Position = vec4(position, 0.0, 1.0);
@@ -27,26 +27,27 @@ namespace ValtaTo.Core.Platforms.OpenGL
 
             precision highp float;
 
-            varying vec2 _uv;
+            in vec2 _uv;
+            out vec4 _fragColor;
 
             uniform sampler2D from, to;
             uniform float progress, ratio, _fromR, _toR;
 
             vec4 getFromColor(vec2 uv) {
-                return texture2D(from, .5 + (uv - .5) * vec2(min(ratio / _fromR, 1.), min(_fromR / ratio, 1.)));
-                // return texture2D(from, uv);
+                return texture(from, .5 + (uv - .5) * vec2(min(ratio / _fromR, 1.), min(_fromR / ratio, 1.)));
+                // return texture(from, uv);
             }
 
             vec4 getToColor(vec2 uv) {
-                return texture2D(to, .5 + (uv - .5) * vec2(min(ratio / _toR, 1.), min(_toR / ratio, 1.)));
-                // return texture2D(to, uv);
+                return texture(to, .5 + (uv - .5) * vec2(min(ratio / _toR, 1.), min(_toR / ratio, 1.)));
+                // return texture(to, uv);
             }
 
             // GLSL Transition snippet
             {TransitionPart}
 
             void main() {
-                gl_FragColor = transition(_uv);
+                _fragColor = transition(_uv);
             }
         ";
 

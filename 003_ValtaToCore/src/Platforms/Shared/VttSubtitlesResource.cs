@@ -250,9 +250,8 @@ namespace ValtaTo.Core.Platforms.Shared
                     // The last stamp's words run to the cue end. Example: stamps 1.0s and 2.0s,
                     // cue end 3.0s, "a b" after the second stamp gives a 2.0–2.5s and b 2.5–3.0s.
                     TimeSpan segEnd = stampCursor < stampStack.Count ? stampStack[stampCursor] : cueEnd;
-                    // Only spaces separate words here; tabs or newlines inside a timed segment
-                    // stay part of a word.
-                    var tokWords = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    // Any whitespace separates words, so lines joined with "\n" split here too.
+                    var tokWords = text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
                     // Math.Max keeps the divisor at least 1; tokWords cannot be empty here because
                     // text is non-empty after trimming.
                     var perWord = (segEnd - segStart) / Math.Max(tokWords.Length, 1);

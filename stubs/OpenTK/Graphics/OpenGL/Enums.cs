@@ -7,6 +7,11 @@ namespace OpenTK.Graphics.OpenGL
         VertexShader = 0x8B31,
     }
 
+    public enum ShaderParameter
+    {
+        CompileStatus = 0x8B81,
+    }
+
     [Flags]
     public enum ClearBufferMask
     {

@@ -31,6 +31,9 @@ namespace OpenTK.Graphics.OpenGL
 
         public static void DeleteShader(int shader) => _gl.DeleteShader((uint)shader);
 
+        public static void GetShader(int shader, ShaderParameter pname, out int @params) =>
+            _gl.GetShader((uint)shader, (SilkGL.ShaderParameterName)pname, out @params);
+
         public static int CreateProgram() => (int)_gl.CreateProgram();
 
         public static void AttachShader(int program, int shader) => _gl.AttachShader((uint)program, (uint)shader);
@@ -64,7 +67,11 @@ namespace OpenTK.Graphics.OpenGL
 
         public static void BindVertexArray(int array) => _gl.BindVertexArray((uint)array);
 
+        public static void DeleteVertexArray(int array) => _gl.DeleteVertexArray((uint)array);
+
         public static int GenBuffer() => (int)_gl.GenBuffer();
+
+        public static void DeleteBuffer(int buffer) => _gl.DeleteBuffer((uint)buffer);
 
         public static void BindBuffer(BufferTarget target, int buffer) => _gl.BindBuffer((SilkGL.BufferTargetARB)target, (uint)buffer);
 
@@ -87,6 +94,8 @@ namespace OpenTK.Graphics.OpenGL
         public static void DrawArrays(PrimitiveType mode, int first, int count) => _gl.DrawArrays((SilkGL.PrimitiveType)mode, first, (uint)count);
 
         public static int GenTexture() => (int)_gl.GenTexture();
+
+        public static void DeleteTexture(int texture) => _gl.DeleteTexture((uint)texture);
 
         public static void ActiveTexture(TextureUnit texture) => _gl.ActiveTexture((SilkGL.TextureUnit)texture);
 

@@ -6,7 +6,7 @@ using OpenTK.Windowing.Common;
 
 namespace OpenTK.Windowing.Desktop
 {
-    public class GameWindow
+    public class GameWindow : IDisposable
     {
         private IntPtr _window;
 
@@ -73,6 +73,14 @@ namespace OpenTK.Windowing.Desktop
                 Glfw.DestroyWindow(_window);
                 _window = IntPtr.Zero;
             }
+        }
+
+        /// <summary>
+        /// Releases the window and its context, as Close does here.
+        /// </summary>
+        public void Dispose()
+        {
+            Close();
         }
 
         private class GlfwGraphicsContext : IGraphicsContext
