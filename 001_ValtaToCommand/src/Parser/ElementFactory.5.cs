@@ -31,6 +31,14 @@ public partial class ElementFactory
         foreach (dynamic parameter in animObj.parameters)
         {
             var param = (string)parameter.parameter;
+            // Only x and width scale by frame width, and y and height by frame height; all other
+            // properties keep their raw JSON value.
+            float ToPixels(float value) => param switch
+            {
+                "x" or "width" => PercentageConverter.From(videoSettings.Width, value),
+                "y" or "height" => PercentageConverter.From(videoSettings.Height, value),
+                _ => value
+            };
             var keyframesList = new List<Keyframe>();
 
             bool hasNulled = false;
@@ -38,19 +46,7 @@ public partial class ElementFactory
             foreach (dynamic keyframe in parameter.keyframes)
             {
                 var time = (float)keyframe.time;
-                var value = (float)keyframe.value;
-
-                // Only x and width scale by frame width, and y and height by frame height; all
-                // other properties keep their raw JSON value.
-                switch (param)
-                {
-                    case "x" or "width":
-                        value = PercentageConverter.From(videoSettings.Width, value);
-                        break;
-                    case "y" or "height":
-                        value = PercentageConverter.From(videoSettings.Height, value);
-                        break;
-                }
+                var value = ToPixels((float)keyframe.value);
 
                 // The keyframe is appended in JSON order; a synthesized time-0 keyframe is added
                 // after these.
@@ -69,15 +65,7 @@ public partial class ElementFactory
                 if (param == "opacity")
                     keyframesList.Add(new Keyframe(0, (float)(jsonElement[param] ?? 1)));
                 else
-                {
-                    var start = (float)(jsonElement[param] ?? 0);
-                    keyframesList.Add(new Keyframe(0, param switch
-                    {
-                        "x" or "width" => PercentageConverter.From(videoSettings.Width, start),
-                        "y" or "height" => PercentageConverter.From(videoSettings.Height, start),
-                        _ => start
-                    }));
-                }
+                    keyframesList.Add(new Keyframe(0, ToPixels((float)(jsonElement[param] ?? 0))));
             }
 
             var func = (string)parameter.function;
