@@ -8,8 +8,14 @@ TARGET="${1:?usage: install.sh HOME}/obs-studio-node"
 OUT="$HERE/bin/standin"
 IPC="$HERE/../../002_FenriNix/src/FenriNix/ObsIpc"
 
+# Test classes install into their homes at once: one install at a time, so none copies a file that
+# another's build is still writing.
+mkdir -p "$HERE/bin"
+exec 9>"$HERE/bin/install.lock"
+flock 9
+
 if [ ! -f "$OUT/ObsStub.dll" ] || [ -n "$(find "$HERE"/*.cs "$HERE"/*.csproj "$IPC"/IpcValue*.cs -newer "$OUT/ObsStub.dll")" ]; then
-    dotnet build "$HERE/ObsStub.csproj" -c Release -o "$OUT" -nologo -v q >&2
+    dotnet build "$HERE/ObsStub.csproj" -c Release -o "$OUT" -nologo -v q >&2 9>&-
     touch "$OUT/ObsStub.dll"
 fi
 mkdir -p "$TARGET"
