@@ -108,12 +108,12 @@ public class CoreRulesTests
     [Fact]
     public void SharedResourceIsFreedOnlyWhenItsLastUserIsUnlinked()
     {
-        var image = new ConstantAudio("img", 0);
+        var shared = new ConstantAudio("img", 0);
         var font = new ConstantAudio("font", 0);
         var first = new AudioTrackElement("a", "img", 0, 10);
         var second = new AudioTrackElement("a", "img", 0, 10);
         var subtitles = new SubtitlesElement("a", "img", "font", 0, 10, null!, new Transform());
-        var manager = new ResourceManager(new List<Resource> { image, font });
+        var manager = new ResourceManager(new List<Resource> { shared, font });
         manager.Link(first);
         manager.Link(second);
         manager.Link(subtitles);
@@ -121,14 +121,14 @@ public class CoreRulesTests
         manager.Unlink(first);
         manager.Unlink(subtitles);
         Assert.True(manager.Contains("img"));
-        Assert.Equal(0, image.Disposed);
+        Assert.Equal(0, shared.Disposed);
         // The subtitles were the font's only user.
         Assert.False(manager.Contains("font"));
         Assert.Equal(1, font.Disposed);
 
         manager.Unlink(second);
         Assert.False(manager.Contains("img"));
-        Assert.Equal(1, image.Disposed);
+        Assert.Equal(1, shared.Disposed);
 
         // A resource nobody linked stays when an element naming it is unlinked.
         var unlinked = new ConstantAudio("free", 0);

@@ -53,9 +53,7 @@ namespace ValtaTo.Core.Animations
         private float GetProgress()
         {
             // Elapsed over duration, e.g. 250 ms of 1000 ms gives 0.25; at zero elapsed this is 0.
-            float progress = 1.0f / ((float)_duration.TotalMilliseconds / (float)_currentTimestamp.TotalMilliseconds);
-
-            return progress;
+            return 1.0f / ((float)_duration.TotalMilliseconds / (float)_currentTimestamp.TotalMilliseconds);
         }
     }
 }

@@ -141,7 +141,7 @@ namespace ValtaTo.Core.Elements.Audio
                 }
 
                 ApplyAudioFilters(frame, nextTimestamp, sampleRate, true);
-                WriteToWindowFunction(frame);
+                WriteToSonics(frame);
 
                 _sourceSamplesRead += frame.NumSamples;
                 _currentTimestamp += deltaTime;
@@ -150,13 +150,13 @@ namespace ValtaTo.Core.Elements.Audio
             // Only post-speed filters run here; the output is no longer aligned with a source
             // position, so Zero is passed.
             // Sized from the settings, as a call below speed 1 may read no source frame.
-            frame = ReadFromWindowFunction(audio.Channels, audio.SamplesPerFrame);
+            frame = ReadFromSonics(audio.Channels, audio.SamplesPerFrame);
             ApplyAudioFilters(frame, TimeSpan.Zero, sampleRate, false);
 
             return frame;
         }
 
-        private void WriteToWindowFunction(AudioFrame frame)
+        private void WriteToSonics(AudioFrame frame)
         {
             for (int channelIndex = 0; channelIndex < frame.NumChannels; channelIndex++)
             {
@@ -164,7 +164,7 @@ namespace ValtaTo.Core.Elements.Audio
             }
         }
 
-        private AudioFrame ReadFromWindowFunction(int numChannels, int numSamples)
+        private AudioFrame ReadFromSonics(int numChannels, int numSamples)
         {
             for (int channelIndex = 0; channelIndex < numChannels; channelIndex++)
             {

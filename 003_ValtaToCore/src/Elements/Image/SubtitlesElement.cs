@@ -827,15 +827,15 @@ public class SubtitlesElement : ImageElement, ITransformable, IUsesMultipleResou
         // The runs are read so the layout is built before the caret queries below.
         _ = _textBlock.FontRuns;
         
-        var entryXCoord = _textBlock.GetCaretInfo(new CaretPosition(highlightStart));
+        var entryCaret = _textBlock.GetCaretInfo(new CaretPosition(highlightStart));
         // The trailing-edge caret keeps an end that falls at a wrap on the word's line, instead of
         // on the start of the next line.
-        var exitXCoord = _textBlock.GetCaretInfo(new CaretPosition(highlightEnd, true));
+        var exitCaret = _textBlock.GetCaretInfo(new CaretPosition(highlightEnd, true));
 
         // Use exit's top (line below when the Highlight wraps), but entry's width (line span when the Highlight wraps).
         return SKRect.Create(
-            new SKPoint(entryXCoord.CaretXCoord, exitXCoord.CaretRectangle.Top),
-            new SKSize(exitXCoord.CaretXCoord - entryXCoord.CaretXCoord, exitXCoord.CaretRectangle.Height));
+            new SKPoint(entryCaret.CaretXCoord, exitCaret.CaretRectangle.Top),
+            new SKSize(exitCaret.CaretXCoord - entryCaret.CaretXCoord, exitCaret.CaretRectangle.Height));
     }
 
     private SKRect ProcessWordsWithAdvancedMode(Subtitle subtitle)
@@ -889,13 +889,13 @@ public class SubtitlesElement : ImageElement, ITransformable, IUsesMultipleResou
 
         _ = _textBlock.FontRuns;
 
-        var entryXCoord = _textBlock.GetCaretInfo(new CaretPosition(highlightStartIndex));
-        var exitXCoord = _textBlock.GetCaretInfo(new CaretPosition(highlightEndIndex, true));
+        var entryCaret = _textBlock.GetCaretInfo(new CaretPosition(highlightStartIndex));
+        var exitCaret = _textBlock.GetCaretInfo(new CaretPosition(highlightEndIndex, true));
 
         // Use exit's top (line below when the Highlight wraps), but entry's width (line span when the Highlight wraps).
         return SKRect.Create(
-            new SKPoint(entryXCoord.CaretXCoord, exitXCoord.CaretRectangle.Top),
-            new SKSize(exitXCoord.CaretXCoord - entryXCoord.CaretXCoord, exitXCoord.CaretRectangle.Height));
+            new SKPoint(entryCaret.CaretXCoord, exitCaret.CaretRectangle.Top),
+            new SKSize(exitCaret.CaretXCoord - entryCaret.CaretXCoord, exitCaret.CaretRectangle.Height));
     }
 
     private void ProcessWordsWithPopMode(Subtitle subtitle)

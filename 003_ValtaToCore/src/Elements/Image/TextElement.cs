@@ -196,16 +196,16 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
                     return;
                 }
 
-                var sc = surface.Canvas;
-                sc.Clear(SKColors.Transparent);
+                var shadowCanvas = surface.Canvas;
+                shadowCanvas.Clear(SKColors.Transparent);
                 // Shifting by the bounds origin lets the text be painted at its normal pivot
                 // coordinates inside the smaller surface.
-                sc.Translate(-bounds.Left, -bounds.Top);
+                shadowCanvas.Translate(-bounds.Left, -bounds.Top);
                 // The layer applies the drop-shadow-only filter, so the snapshot holds just the
                 // shadow without the glyphs.
-                sc.SaveLayer(shadowPaint);
-                PaintText(sc);
-                sc.Restore();
+                shadowCanvas.SaveLayer(shadowPaint);
+                PaintText(shadowCanvas);
+                shadowCanvas.Restore();
 
                 _shadowImage?.Dispose();
                 _shadowImage = surface.Snapshot();
@@ -333,17 +333,17 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
 
         int halfBorderWidth = 0;
 
-        float insetX = _textPivotPoint.X - _options.PaddingX + rect.Left - halfBorderWidth;
-        float insetY = _textPivotPoint.Y - _options.PaddingY + rect.Top - halfBorderWidth;
+        float topLeftX = _textPivotPoint.X - _options.PaddingX + rect.Left - halfBorderWidth;
+        float topLeftY = _textPivotPoint.Y - _options.PaddingY + rect.Top - halfBorderWidth;
 
-        float insetX2 = _textPivotPoint.X + rect.Right + _options.PaddingX + halfBorderWidth;
-        float insetY2 = _textPivotPoint.Y - _options.PaddingY + rect.Top - halfBorderWidth;
+        float topRightX = _textPivotPoint.X + rect.Right + _options.PaddingX + halfBorderWidth;
+        float topRightY = _textPivotPoint.Y - _options.PaddingY + rect.Top - halfBorderWidth;
 
-        float insetX3 = _textPivotPoint.X - _options.PaddingX + rect.Left - halfBorderWidth;
-        float insetY3 = _textPivotPoint.Y + rect.Bottom + _options.PaddingY + halfBorderWidth;
+        float bottomLeftX = _textPivotPoint.X - _options.PaddingX + rect.Left - halfBorderWidth;
+        float bottomLeftY = _textPivotPoint.Y + rect.Bottom + _options.PaddingY + halfBorderWidth;
 
-        float insetX4 = _textPivotPoint.X + rect.Right + _options.PaddingX + halfBorderWidth;
-        float insetY4 = _textPivotPoint.Y + rect.Bottom + _options.PaddingY + halfBorderWidth;
+        float bottomRightX = _textPivotPoint.X + rect.Right + _options.PaddingX + halfBorderWidth;
+        float bottomRightY = _textPivotPoint.Y + rect.Bottom + _options.PaddingY + halfBorderWidth;
 
         float radiusWhole = (float)_options.BorderRadius;
         // The radius is clamped to half of each side, so corners never overlap. For example,
@@ -355,27 +355,27 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
         // circle.
         const float kMagicHandleConstant = 0.44771522f;
         var path = new SKPath();
-        path.MoveTo(new SKPoint(insetX, insetY + radiusY));
+        path.MoveTo(new SKPoint(topLeftX, topLeftY + radiusY));
         path.CubicTo(
-            new SKPoint(insetX, insetY + kMagicHandleConstant * radiusY),
-            new SKPoint(insetX + kMagicHandleConstant * radiusX, insetY),
-            new SKPoint(insetX + radiusX, insetY));
-        path.LineTo(new SKPoint(insetX2 - radiusX, insetY2));
+            new SKPoint(topLeftX, topLeftY + kMagicHandleConstant * radiusY),
+            new SKPoint(topLeftX + kMagicHandleConstant * radiusX, topLeftY),
+            new SKPoint(topLeftX + radiusX, topLeftY));
+        path.LineTo(new SKPoint(topRightX - radiusX, topRightY));
         path.CubicTo(
-            new SKPoint(insetX2 - kMagicHandleConstant * radiusX, insetY2),
-            new SKPoint(insetX2, insetY2 + kMagicHandleConstant * radiusY),
-            new SKPoint(insetX2, insetY2 + radiusY));
-        path.LineTo(new SKPoint(insetX4, insetY4 - radiusY));
+            new SKPoint(topRightX - kMagicHandleConstant * radiusX, topRightY),
+            new SKPoint(topRightX, topRightY + kMagicHandleConstant * radiusY),
+            new SKPoint(topRightX, topRightY + radiusY));
+        path.LineTo(new SKPoint(bottomRightX, bottomRightY - radiusY));
         path.CubicTo(
-            new SKPoint(insetX4, insetY4 - kMagicHandleConstant * radiusY),
-            new SKPoint(insetX4 - kMagicHandleConstant * radiusX, insetY4),
-            new SKPoint(insetX4 - radiusX, insetY4));
-        path.LineTo(new SKPoint(insetX3 + radiusX, insetY3));
+            new SKPoint(bottomRightX, bottomRightY - kMagicHandleConstant * radiusY),
+            new SKPoint(bottomRightX - kMagicHandleConstant * radiusX, bottomRightY),
+            new SKPoint(bottomRightX - radiusX, bottomRightY));
+        path.LineTo(new SKPoint(bottomLeftX + radiusX, bottomLeftY));
         path.CubicTo(
-            new SKPoint(insetX3 + kMagicHandleConstant * radiusX, insetY3),
-            new SKPoint(insetX3, insetY3 - kMagicHandleConstant * radiusY),
-            new SKPoint(insetX3, insetY3 - radiusY));
-        path.LineTo(new SKPoint(insetX, insetY + radiusY));
+            new SKPoint(bottomLeftX + kMagicHandleConstant * radiusX, bottomLeftY),
+            new SKPoint(bottomLeftX, bottomLeftY - kMagicHandleConstant * radiusY),
+            new SKPoint(bottomLeftX, bottomLeftY - radiusY));
+        path.LineTo(new SKPoint(topLeftX, topLeftY + radiusY));
         path.Close();
 
         return path;
@@ -396,12 +396,12 @@ public class TextElement : ImageElement, IUsesResource, ITransformable, IAnimata
             _textBlock.FontMapper = customFontMapper;
         }
         
-        var color = (byte)(255 * Opacity);
+        var alpha = (byte)(255 * Opacity);
         _textBlockStyle = new Style()
         {
             FontFamily = resource.FontDescription.Font,
             FontSize = (float) resource.FontDescription.Size,
-            TextColor = _options.Color.WithAlpha(color),
+            TextColor = _options.Color.WithAlpha(alpha),
             FontWeight = resource.FontDescription.Weight,
             FontItalic = resource.FontDescription.IsItalic,
             LetterSpacing = _options.LetterSpacing

@@ -127,8 +127,8 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
 
                 // Reading the first frame proves the codec decodes; on success the reader is
                 // handed over instead of reopened.
-                var zero = reader.Read(TimeSpan.Zero);
-                if (!zero.Initialized)
+                var firstFrame = reader.Read(TimeSpan.Zero);
+                if (!firstFrame.Initialized)
                 {
                     return AudioProbeResult.Unsupported;
                 }
@@ -170,10 +170,9 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
             FreeResampler();
 
             // Resampler output buffers are unmanaged and freed separately from the FFmpeg objects.
-            var buffers = _swrOutput;
-            for (int channel = 0; channel < buffers.Length; channel++)
+            for (int channel = 0; channel < _swrOutput.Length; channel++)
             {
-                Marshal.FreeHGlobal(buffers[channel]);
+                Marshal.FreeHGlobal(_swrOutput[channel]);
             }
 
             _swrOutput = Array.Empty<IntPtr>();
@@ -289,7 +288,7 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
             // zero; with real video the container timestamps are kept as they are.
             if (!hasRealVideo && _format->start_time != ffmpeg.AV_NOPTS_VALUE)
             {
-                _originTs = ffmpeg.av_rescale_q(_format->start_time, new AVRational {num = 1, den = 1000000},
+                _originTs = ffmpeg.av_rescale_q(_format->start_time, new AVRational {num = 1, den = ffmpeg.AV_TIME_BASE},
                     _timeBase);
             }
 
@@ -592,7 +591,7 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
         {
             // TimeSpan ticks are 100 ns, so dividing by 10 gives microseconds.
             return ffmpeg.av_rescale_q(time.Ticks / 10,
-                new AVRational {num = 1, den = 1000000}, _timeBase) + _originTs;
+                new AVRational {num = 1, den = ffmpeg.AV_TIME_BASE}, _timeBase) + _originTs;
         }
 
         private static long Gcd(long a, long b)
@@ -716,10 +715,9 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
                 return;
             }
 
-            var buffers = _swrOutput;
-            for (int channel = 0; channel < buffers.Length; channel++)
+            for (int channel = 0; channel < _swrOutput.Length; channel++)
             {
-                Marshal.FreeHGlobal(buffers[channel]);
+                Marshal.FreeHGlobal(_swrOutput[channel]);
             }
 
             // Buffers hold at least two output frames so most calls reuse them instead of

@@ -23,19 +23,19 @@ namespace ValtaTo.Core.Platforms.Ffmpeg
             _audioSettings = audioSettings;
             _videoSettings = videoSettings;
 
-            var videoSettings1 = new VideoEncoderSettings(videoSettings.Width, videoSettings.Height, videoSettings.Fps, VideoCodec.H264)
+            var videoEncoderSettings = new VideoEncoderSettings(videoSettings.Width, videoSettings.Height, videoSettings.Fps, VideoCodec.H264)
             {
                 EncoderPreset = EncoderPreset.Fast
             };
-            var audioSettings1 = new AudioEncoderSettings(audioSettings.SampleRate, audioSettings.Channels, AudioCodec.AAC)
+            var audioEncoderSettings = new AudioEncoderSettings(audioSettings.SampleRate, audioSettings.Channels, AudioCodec.AAC)
             {
                 SampleFormat = SampleFormat.SingleP,
                 Bitrate = audioSettings.Bitrate,
                 SamplesPerFrame = audioSettings.SamplesPerFrame
             };
             _outputFile = MediaBuilder.CreateContainer(outputPath)
-                .WithVideo(videoSettings1)
-                .WithAudio(audioSettings1)
+                .WithVideo(videoEncoderSettings)
+                .WithAudio(audioEncoderSettings)
                 .Create();
             // One zero-filled frame is reused whenever no audio frame is available, keeping audio
             // in step with video.

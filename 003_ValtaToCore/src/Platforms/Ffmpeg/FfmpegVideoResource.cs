@@ -33,9 +33,9 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 
 	private VideoMetadata _metadata;
 
-	private SKBitmap? _resizeCache;
+	private SKBitmap? _rotatedBitmap;
 
-	private SKCanvas? _resizeCanvas;
+	private SKCanvas? _rotationCanvas;
 
 	private byte[]? _pixelBuffer;
 
@@ -47,7 +47,7 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 	/// The rotation bitmap is only created for rotations of 90, 180 or 270 degrees, so its presence
 	/// marks a rotated source.
 	/// </summary>
-	private bool ShouldRotate => _resizeCache != null;
+	private bool ShouldRotate => _rotatedBitmap != null;
 
 	private TimeSpan Duration => _videoStream!.Info.Duration;
 
@@ -138,8 +138,8 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 			_pixelBufferHandle.Free();
 		}
 
-		_resizeCache?.Dispose();
-		_resizeCanvas?.Dispose();
+		_rotatedBitmap?.Dispose();
+		_rotationCanvas?.Dispose();
 		_file?.Dispose();
 		_videoStream?.Dispose();
     }
@@ -164,10 +164,10 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 
 	private SKImage OrientImage(SKImage source)
 	{
-		_resizeCanvas!.DrawImage(source, 0, 0);
+		_rotationCanvas!.DrawImage(source, 0, 0);
 		source.Dispose();
-		var skData = SKData.Create(_resizeCache!.GetPixels(), _resizeCache.ByteCount);
-		return SKImage.FromPixels(new SKImageInfo(_resizeCache.Width, _resizeCache.Height, SKColorType.Rgba8888), skData);
+		var skData = SKData.Create(_rotatedBitmap!.GetPixels(), _rotatedBitmap.ByteCount);
+		return SKImage.FromPixels(new SKImageInfo(_rotatedBitmap.Width, _rotatedBitmap.Height, SKColorType.Rgba8888), skData);
 	}
 
 	private void InitializeBuffersAndSurfaces()
@@ -190,29 +190,29 @@ public class FfmpegVideoResource : VideoResource, IDisposable
 		// Quarter turns swap width and height, so the target bitmap is allocated transposed; other
 		// angles leave the frame unrotated.
 		if (rotation == 90f || rotation == 270f) {
-            _resizeCache = new SKBitmap(_metadata.Height, _metadata.Width, SKColorType.Rgba8888, SKAlphaType.Opaque);
+            _rotatedBitmap = new SKBitmap(_metadata.Height, _metadata.Width, SKColorType.Rgba8888, SKAlphaType.Opaque);
         } else if (rotation == 180f) {
-            _resizeCache = new SKBitmap(_metadata.Width, _metadata.Height, SKColorType.Rgba8888, SKAlphaType.Opaque);
+            _rotatedBitmap = new SKBitmap(_metadata.Width, _metadata.Height, SKColorType.Rgba8888, SKAlphaType.Opaque);
         }
 
-		if (_resizeCache is null) return;
+		if (_rotatedBitmap is null) return;
 
-        _resizeCanvas = new SKCanvas(_resizeCache);
+        _rotationCanvas = new SKCanvas(_rotatedBitmap);
 		if (rotation == 90f)
 		{
 			// Translating first keeps the rotated image inside the bitmap; e.g. for 90 degrees the
 			// origin moves to the top-right corner.
-			_resizeCanvas!.Translate(_resizeCache.Width, 0);
-			_resizeCanvas.RotateDegrees(rotation);
+			_rotationCanvas!.Translate(_rotatedBitmap.Width, 0);
+			_rotationCanvas.RotateDegrees(rotation);
 		}
 		else if (rotation == 180f)
 		{
-			_resizeCanvas!.RotateDegrees(rotation, _resizeCache.Width / 2, _resizeCache.Height / 2);
+			_rotationCanvas!.RotateDegrees(rotation, _rotatedBitmap.Width / 2, _rotatedBitmap.Height / 2);
 		}
 		else if (rotation == 270f)
 		{
-			_resizeCanvas!.Translate(0, _resizeCache.Height);
-			_resizeCanvas.RotateDegrees(rotation);
+			_rotationCanvas!.Translate(0, _rotatedBitmap.Height);
+			_rotationCanvas.RotateDegrees(rotation);
 		}
 	}
 

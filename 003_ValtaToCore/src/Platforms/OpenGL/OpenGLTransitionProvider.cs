@@ -144,7 +144,7 @@ namespace ValtaTo.Core.Platforms.OpenGL
             // Select the newly created buffer, so that our OpenGL context knows what to refer when we're using the ArrayBuffer target
             GL.BindBuffer(BufferTarget.ArrayBuffer, _VBO);
             // Let it contain the vertices of our working canvas, the rectangle
-            GL.BufferData(BufferTarget.ArrayBuffer, (int)(vertices.Length * sizeof(float)), vertices, BufferUsageHint.StaticDraw);
+            GL.BufferData(BufferTarget.ArrayBuffer, vertices.Length * sizeof(float), vertices, BufferUsageHint.StaticDraw);
 
             // Describe the vertex layout: two floats per vertex at attribute location 0
             GL.VertexAttribPointer(0, 2, VertexAttribPointerType.Float, false, 0, 0);

@@ -218,9 +218,9 @@ namespace ValtaTo.Core.Platforms.Shared
             // Regex.Split includes captured groups in its output, so each stamp appears as its own
             // bare "HH:MM:SS.mmm" token between the text tokens.
             string[] tokens = InlineTimestampRegex.Split(payload);
-            var stampStack = new List<TimeSpan>(timestampMatches.Count);
+            var stamps = new List<TimeSpan>(timestampMatches.Count);
             foreach (Match m in timestampMatches)
-                stampStack.Add(ParseTimestamp(m.Groups[1].Value));
+                stamps.Add(ParseTimestamp(m.Groups[1].Value));
 
             int stampCursor = 0; // number of timestamps seen so far
 
@@ -240,16 +240,16 @@ namespace ValtaTo.Core.Platforms.Shared
                 if (string.IsNullOrEmpty(text))
                     continue;
 
-                // The upper bound keeps stampStack indexing in range even if a stray text token
+                // The upper bound keeps stamps indexing in range even if a stray text token
                 // matched the timestamp pattern and advanced the cursor past the real stamp count.
-                if (stampCursor > 0 && stampCursor <= stampStack.Count)
+                if (stampCursor > 0 && stampCursor <= stamps.Count)
                 {
                     // Every word in this token ends at the next stamp (or cueEnd). Splitting
                     // the segment equally across words is an approximation.
-                    TimeSpan segStart = stampStack[stampCursor - 1];
+                    TimeSpan segStart = stamps[stampCursor - 1];
                     // The last stamp's words run to the cue end. Example: stamps 1.0s and 2.0s,
                     // cue end 3.0s, "a b" after the second stamp gives a 2.0–2.5s and b 2.5–3.0s.
-                    TimeSpan segEnd = stampCursor < stampStack.Count ? stampStack[stampCursor] : cueEnd;
+                    TimeSpan segEnd = stampCursor < stamps.Count ? stamps[stampCursor] : cueEnd;
                     // Any whitespace separates words, so lines joined with "\n" split here too.
                     var tokWords = text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
                     // Math.Max keeps the divisor at least 1; tokWords cannot be empty here because
@@ -261,7 +261,7 @@ namespace ValtaTo.Core.Platforms.Shared
                 else if (stampCursor == 0 && !string.IsNullOrEmpty(text))
                 {
                     // No timestamp before these words — spread evenly up to the first stamp or the cue end.
-                    TimeSpan end = stampStack.Count > 0 ? stampStack[0] : cueEnd;
+                    TimeSpan end = stamps.Count > 0 ? stamps[0] : cueEnd;
                     // A null separator array splits on any whitespace, so lines joined with "\n"
                     // also separate words here.
                     var tokWords = text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
