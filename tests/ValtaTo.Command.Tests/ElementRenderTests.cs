@@ -7,7 +7,7 @@ namespace ValtaTo.Command.Tests;
 /// Renders one tiny edit file per element kind through the built program (64x36, 10 fps) and
 /// checks the pixels or the sound of the output at given frames.
 /// </summary>
-public class ElementJobTests : IDisposable
+public class ElementRenderTests : IDisposable
 {
     private const int Width = 64, Height = 36;
     private static readonly string Ffmpeg = Path.Combine(RenderTests.FfmpegFolder, "ffmpeg");
@@ -86,8 +86,8 @@ public class ElementJobTests : IDisposable
     public void VideoTrackShowsTheSourceTimeOfStartFromAndSpeed()
     {
         var video = Path.Combine(_dir, "rbg.mp4");
-        Generate("-f", "lavfi", "-i", "color=red:s=64x36:r=10:d=0.5", "-f", "lavfi", "-i", "color=blue:s=64x36:r=10:d=0.5",
-            "-f", "lavfi", "-i", "color=0x00FF00:s=64x36:r=10:d=0.5", "-filter_complex", "concat=n=3", "-pix_fmt", "yuv420p", video);
+        Generate("-f", "lavfi", "-i", $"color=red:s={Width}x{Height}:r=10:d=0.5", "-f", "lavfi", "-i", $"color=blue:s={Width}x{Height}:r=10:d=0.5",
+            "-f", "lavfi", "-i", $"color=0x00FF00:s={Width}x{Height}:r=10:d=0.5", "-filter_complex", "concat=n=3", "-pix_fmt", "yuv420p", video);
 
         var frames = Frames(Render("""
             { "type": "videoTrack", "layerId": "a", "resourceId": "v", "from": 0, "to": 300, "startFrom": 500 },
@@ -114,7 +114,7 @@ public class ElementJobTests : IDisposable
               { "type": "bleep", "frequency": 3000, "gain": 0.1, "ranges": [ { "from": 600, "to": 800 } ] } ] }
             """, $$"""{ "type": "audioAsset", "id": "t", "path": "{{tone}}" }""");
         var samples = Samples(output);
-        float[] Window(double from) => ElementJobTests.Window(samples, from);
+        float[] Window(double from) => ElementRenderTests.Window(samples, from);
         double Frequency(float[] s) => Enumerable.Range(1, s.Length - 1).Count(i => s[i - 1] < 0 != s[i] < 0) * 10 / 2.0;
 
         Assert.InRange(Rms(Window(0.05)), 0.035, 0.055);
@@ -230,7 +230,7 @@ public class ElementJobTests : IDisposable
     {
         var config = Path.Combine(_dir, "edit.json");
         File.WriteAllText(config, $$"""
-            { "settings": { "video": { "fps": 10, "width": 64, "height": 36 }, "audio": { "sampleRate": 48000, "bitrate": 64000 } },
+            { "settings": { "video": { "fps": 10, "width": {{Width}}, "height": {{Height}} }, "audio": { "sampleRate": 48000, "bitrate": 64000 } },
               "layers": [ { "id": "a" }, { "id": "b" } ], "resources": [ {{resources}} ], "layerElements": [ {{elements}} ] }
             """);
         var output = Path.Combine(_dir, "out.mp4");
@@ -279,7 +279,7 @@ public class ElementJobTests : IDisposable
     private static double Rms(float[] s) => Math.Sqrt(s.Average(x => x * x));
 
     private static byte[][] Frames(string video) =>
-        RenderTests.RunRaw(Ffmpeg, "-loglevel", "error", "-i", video, "-f", "rawvideo", "-pix_fmt", "rgb24", "-").Item4.Chunk(Width * Height * 3).ToArray();
+        RenderTests.RunRaw(Ffmpeg, "-loglevel", "error", "-i", video, "-f", "rawvideo", "-pix_fmt", "rgb24", "-").Output.Chunk(Width * Height * 3).ToArray();
 
     private static void AssertColor(byte[] frame, int x, int y, int r, int g, int b) => RenderTests.AssertColor(frame, y * Width + x, r, g, b);
 }

@@ -124,7 +124,7 @@ public class RenderTests
         return (exitCode, stdout, stderr);
     }
 
-    internal static (int, string, string, byte[]) RunRaw(string file, params string[] args)
+    internal static (int ExitCode, string Stdout, string Stderr, byte[] Output) RunRaw(string file, params string[] args)
     {
         var startInfo = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);

@@ -36,8 +36,8 @@ public class ConfigurationParser
         ResourceLoader    resourceLoader    = new ResourceLoader(_ffmpegPath, videoSettings, audioSettings);
         
         IList<Layer>      layers            = ExtractLayers(parsed);
-        IList<Resource>   scene_resources   = ExtractResources(resourceLoader, parsed);
-        ResourceManager   resourceManager   = new ResourceManager(scene_resources);
+        IList<Resource>   sceneResources    = ExtractResources(resourceLoader, parsed);
+        ResourceManager   resourceManager   = new ResourceManager(sceneResources);
         
         ElementFactory    elementFactory    = new ElementFactory(videoSettings, resourceManager, _systemResourceLoader);
         IList<Element>   layerElements      = ExtractLayerElements(elementFactory, parsed);

@@ -41,7 +41,7 @@ public partial class ElementFactory
             };
             var keyframesList = new List<Keyframe>();
 
-            bool hasNulled = false;
+            bool hasStartKeyframe = false;
 
             foreach (dynamic keyframe in parameter.keyframes)
             {
@@ -50,17 +50,17 @@ public partial class ElementFactory
 
                 // The keyframe is appended in JSON order; a synthesized time-0 keyframe is added
                 // after these.
-                keyframesList.Add(new Keyframe((float)keyframe.time, value));
+                keyframesList.Add(new Keyframe(time, value));
 
                 if (time == 0)
-                    hasNulled = true;
+                    hasStartKeyframe = true;
             }
 
             // With no keyframe at time 0, a start keyframe is added from the element's own
             // property value, so the curve has a value from the beginning. Opacity falls back to 1
             // and other properties to 0 when the element omits the property; x, y, width and
             // height are converted to pixels like the keyframes above.
-            if (!hasNulled)
+            if (!hasStartKeyframe)
             {
                 if (param == "opacity")
                     keyframesList.Add(new Keyframe(0, (float)(jsonElement[param] ?? 1)));
@@ -70,13 +70,13 @@ public partial class ElementFactory
 
             var func = (string)parameter.function;
 
-            var time_func = TimeFunctions.FindByName(func);
+            var timeFunction = TimeFunctions.FindByName(func);
 
             // An unknown easing name stops parsing of the whole animation.
-            if (time_func == null)
+            if (timeFunction == null)
                 throw new Exception($"Time function with provided name ({func}) not found for animation");
 
-            var curve = new AnimationCurve(keyframesList, time_func);
+            var curve = new AnimationCurve(keyframesList, timeFunction);
             animation.SetCurve(param, curve);
         }
 

@@ -137,11 +137,8 @@ public partial class ElementFactory
             // local value; both default to 0 when the key is absent.
             case "subtitles":
                 string fontResourceId = (string) jsonElement.fontResourceId;
-                // The subtitles render window is the element's own from/to range, taken unchanged.
-                long renderFrom = from;
-                long renderTo = to;
                 // Init with Dummy Defaults to get text options object
-                var tOpts = new TextOptions("", SKColor.Parse((string) jsonElement.color))
+                var subtitlesTextOpts = new TextOptions("", SKColor.Parse((string) jsonElement.color))
                 {
                     // Missing numeric style fields default to 0 and missing colours stay null, so
                     // a stroke, border or background is only set when its colour is given.
@@ -159,7 +156,7 @@ public partial class ElementFactory
                     Justify = ((bool?) jsonElement.justify) ?? false,
                     LetterSpacing = (float?) jsonElement.letterSpacing?.Value ?? 0
                 };
-                var subtitlesElement = new SubtitlesElement(layerId, resourceId, fontResourceId, renderFrom, renderTo, tOpts,
+                var subtitlesElement = new SubtitlesElement(layerId, resourceId, fontResourceId, from, to, subtitlesTextOpts,
                     ParseTransform(jsonElement), (long) (jsonElement.startFrom?.Value ?? 0))
                 {
                     HighlightMode = ParseHighlightMode(jsonElement),

@@ -55,7 +55,7 @@ namespace ValtaTo.Command.Parser
                 case "background":
                     // Opacity defaults to 1 and cornerRadius to 0 when absent. The color field has
                     // no default, so a missing or malformed color makes SKColor.Parse fail.
-                    var res = new BackgroundTransitionResource(
+                    var backgroundTransitionResource = new BackgroundTransitionResource(
                             (float)(transitionResource.opacity ?? 1.0f),
                             (float)(transitionResource.cornerRadius ?? 0.0f),
                             SKColor.Parse((string)transitionResource.color))
@@ -63,13 +63,13 @@ namespace ValtaTo.Command.Parser
                         Transform = this.ParseTransform(transitionResource)
                     };
 
-                    return res;
+                    return backgroundTransitionResource;
 
                 case "video":
                     // The ?.Value read means a missing startFrom becomes 0, and so does an
                     // explicit JSON null. A fractional number is truncated by the long cast.
                     var startFrom = (long)(transitionResource.startFrom?.Value ?? 0);
-                    var backgroundTransitionResource = new VideoTransitionResource(
+                    var videoTransitionResource = new VideoTransitionResource(
                             resourceId,
                             startFrom,
                             playbackSpeed: (float)(transitionResource.playbackSpeed ?? 1.0f)
@@ -83,7 +83,7 @@ namespace ValtaTo.Command.Parser
                         FlipTool = ParseFlip(transitionResource),
                         GreenScreenTool = this.ParseGreenScreen(transitionResource),
                     };
-                    return backgroundTransitionResource;
+                    return videoTransitionResource;
                 // A null or missing type also lands here, giving a message that ends with an empty
                 // type.
                 default:
