@@ -127,8 +127,8 @@ root.Options.Add(new Option<float>("-systemaudiogain")
     {
         result =>
         {
-            var value2 = result.GetValueOrDefault<float>();
-            if (value2 is < 0f or > 1f)
+            var value = result.GetValueOrDefault<float>();
+            if (value is < 0f or > 1f)
                 result.AddError("System audio gain must be between 0.0 and 1.0.");
         }
     }
@@ -427,7 +427,7 @@ static int StartRecording(RecordingSettings s)
 
 static void TryCreatePreview(
     ObsClient obs,
-    string home,
+    string obsRuntime,
     ulong canvasUid,
     RecordingSettings settings,
     out OffscreenPreviewWindow? previewWindow,
@@ -441,7 +441,7 @@ static void TryCreatePreview(
 
     try
     {
-        EnsurePreviewResources(home);
+        EnsurePreviewResources(obsRuntime);
         createdWindow = new OffscreenPreviewWindow(settings.PreviewWidth,
             settings.PreviewHeight);
         ulong hwnd = (ulong)createdWindow.Handle.ToInt64();
@@ -469,9 +469,9 @@ static void TryCreatePreview(
     }
 }
 
-static void EnsurePreviewResources(string home)
+static void EnsurePreviewResources(string obsRuntime)
 {
-    string resources = Path.Combine(home, "resources");
+    string resources = Path.Combine(obsRuntime, "resources");
     string[] requiredResources =
     [
         "roboto.png",
@@ -817,8 +817,7 @@ static void WaitForRecordingSignal(ObsClient obs, ulong recordingUid, string exp
 
         // Fail fast if recording ended before expected signal (e.g. start → deactivate)
         string signalName = sig.Signal ?? "";
-        bool wasStarting = isStart;
-        if (wasStarting && (signalName == "stop" || signalName == "deactivate"))
+        if (isStart && (signalName == "stop" || signalName == "deactivate"))
         {
             throw new RecorderException(ExitCode.RecordingStartFailed,
                 $"Recording aborted before starting: {signalName}");

@@ -92,15 +92,15 @@ internal sealed class Engine
         lock (_lock) _log?.Dispose();
     }
 
-    private List<IpcValue> Call(string service, string method, IpcValue[] a)
+    private List<IpcValue> Call(string service, string method, IpcValue[] args)
     {
         switch ($"{service}.{method}")
         {
             case "API.SetWorkingDirectory":
-                Directory.SetCurrentDirectory(a[0].StringVal!);
+                Directory.SetCurrentDirectory(args[0].StringVal!);
                 return Reply(Ok);
             case "API.OBS_API_initAPI":
-                OpenLog(a[0].StringVal!);
+                OpenLog(args[0].StringVal!);
                 string? displayError = CheckXDisplay();
                 return displayError == null ? Reply(Ok) : Reply(CriticalError, displayError);
             case "System.Shutdown":
@@ -111,161 +111,160 @@ internal sealed class Engine
                 return Reply(Ok, IpcValue.FromUInt64(Add(new VideoContext())));
             case "Video.SetVideoContext":
             {
-                VideoContext ctx = Get<VideoContext>(a[11].UInt64Val);
-                (ctx.FpsNum, ctx.FpsDen) = (a[0].UInt32Val, Math.Max(1, a[1].UInt32Val));
-                (ctx.BaseWidth, ctx.BaseHeight, ctx.OutputWidth, ctx.OutputHeight) = (a[2].UInt32Val, a[3].UInt32Val, a[4].UInt32Val, a[5].UInt32Val);
+                VideoContext ctx = Get<VideoContext>(args[11].UInt64Val);
+                (ctx.FpsNum, ctx.FpsDen) = (args[0].UInt32Val, Math.Max(1, args[1].UInt32Val));
+                (ctx.BaseWidth, ctx.BaseHeight, ctx.OutputWidth, ctx.OutputHeight) = (args[2].UInt32Val, args[3].UInt32Val, args[4].UInt32Val, args[5].UInt32Val);
                 return Reply(Ok);
             }
             case "Video.RemoveVideoContext":
-                Remove<VideoContext>(a[0].UInt64Val);
+                Remove<VideoContext>(args[0].UInt64Val);
                 return Reply(Ok);
             case "Audio.SetAudioContext":
-                _audio = (a[0].UInt32Val, a[1].UInt32Val);
+                _audio = (args[0].UInt32Val, args[1].UInt32Val);
                 return Reply(Ok);
 
             case "Display.OBS_content_createDisplay":
                 // Window handle, name, mode, render-at-bottom, video context.
-                Get<VideoContext>(a[4].UInt64Val);
-                if (!_displays.TryAdd(a[1].StringVal!, new Display(a[4].UInt64Val, a[0].UInt64Val)))
-                    return Reply(Error, $"display '{a[1].StringVal}' already exists");
+                Get<VideoContext>(args[4].UInt64Val);
+                if (!_displays.TryAdd(args[1].StringVal!, new Display(args[4].UInt64Val, args[0].UInt64Val)))
+                    return Reply(Error, $"display '{args[1].StringVal}' already exists");
                 return Reply(Ok);
             case "Display.OBS_content_resizeDisplay":
-                GetDisplay(a[0]).Size = (a[1].UInt32Val, a[2].UInt32Val);
+                GetDisplay(args[0]).Size = (args[1].UInt32Val, args[2].UInt32Val);
                 return Reply(Ok);
             case "Display.OBS_content_moveDisplay":
-                GetDisplay(a[0]).Position = (a[1].UInt32Val, a[2].UInt32Val);
+                GetDisplay(args[0]).Position = (args[1].UInt32Val, args[2].UInt32Val);
                 return Reply(Ok);
             case "Display.OBS_content_setPaddingSize":
-                GetDisplay(a[0]).Padding = a[1].UInt32Val;
+                GetDisplay(args[0]).Padding = args[1].UInt32Val;
                 return Reply(Ok);
             case "Display.OBS_content_setShouldDrawUI":
-                GetDisplay(a[0]).DrawUI = a[1].Int32Val != 0;
+                GetDisplay(args[0]).DrawUI = args[1].Int32Val != 0;
                 return Reply(Ok);
             case "Display.OBS_content_destroyDisplay":
-                GetDisplay(a[0]);
-                _displays.Remove(a[0].StringVal!);
+                GetDisplay(args[0]);
+                _displays.Remove(args[0].StringVal!);
                 return Reply(Ok);
 
             case "Scene.Create":
-                return Reply(Ok, IpcValue.FromUInt64(Add(new Scene(a[0].StringVal!))));
+                return Reply(Ok, IpcValue.FromUInt64(Add(new Scene(args[0].StringVal!))));
             case "Scene.AddSource":
             {
-                Scene scene = Get<Scene>(a[0].UInt64Val);
-                Get<Input>(a[1].UInt64Val);
-                ulong item = Add(new SceneItem(a[1].UInt64Val));
+                Scene scene = Get<Scene>(args[0].UInt64Val);
+                Get<Input>(args[1].UInt64Val);
+                ulong item = Add(new SceneItem(args[1].UInt64Val));
                 scene.Items.Add(item);
                 return Reply(Ok, IpcValue.FromUInt64(item));
             }
             case "Scene.Release":
-                Remove<Scene>(a[0].UInt64Val);
+                Remove<Scene>(args[0].UInt64Val);
                 return Reply(Ok);
             case "Input.Create":
                 // Source type id, name, settings JSON.
-                if (!SourceTypes.Contains(a[0].StringVal))
-                    return Reply(Error, $"unknown source type '{a[0].StringVal}'");
-                return Reply(Ok, IpcValue.FromUInt64(Add(new Input(a[0].StringVal!, a[1].StringVal!,
-                    JsonNode.Parse(a[2].StringVal!)!.AsObject()))));
+                if (!SourceTypes.Contains(args[0].StringVal))
+                    return Reply(Error, $"unknown source type '{args[0].StringVal}'");
+                return Reply(Ok, IpcValue.FromUInt64(Add(new Input(args[0].StringVal!, args[1].StringVal!,
+                    JsonNode.Parse(args[2].StringVal!)!.AsObject()))));
             case "Input.GetWidth":
-                return Reply(Ok, IpcValue.FromUInt32(InputSize(Get<Input>(a[0].UInt64Val)).Width));
+                return Reply(Ok, IpcValue.FromUInt32(InputSize(Get<Input>(args[0].UInt64Val)).Width));
             case "Input.GetHeight":
-                return Reply(Ok, IpcValue.FromUInt32(InputSize(Get<Input>(a[0].UInt64Val)).Height));
+                return Reply(Ok, IpcValue.FromUInt32(InputSize(Get<Input>(args[0].UInt64Val)).Height));
             case "Input.SetVolume":
-                Get<Input>(a[0].UInt64Val).Volume = a[1].DoubleVal;
+                Get<Input>(args[0].UInt64Val).Volume = args[1].DoubleVal;
                 return Reply(Ok);
             case "Source.SetFlags":
-                Get<Input>(a[0].UInt64Val).Flags = a[1].UInt32Val;
+                Get<Input>(args[0].UInt64Val).Flags = args[1].UInt32Val;
                 return Reply(Ok);
             case "Source.Release":
-                Remove<Input>(a[0].UInt64Val);
+                Remove<Input>(args[0].UInt64Val);
                 return Reply(Ok);
             case "Global.SetOutputSource":
-                if (!_objects.TryGetValue(a[1].UInt64Val, out object? output) || output is not (Scene or Input))
-                    throw new KeyNotFoundException($"invalid reference: no scene or source {a[1].UInt64Val}");
-                _outputSources[a[0].UInt32Val] = a[1].UInt64Val;
+                if (!_objects.TryGetValue(args[1].UInt64Val, out object? output) || output is not (Scene or Input))
+                    throw new KeyNotFoundException($"invalid reference: no scene or source {args[1].UInt64Val}");
+                _outputSources[args[0].UInt32Val] = args[1].UInt64Val;
                 return Reply(Ok);
 
             case "SceneItem.SetTransformInfo":
             {
-                SceneItem item = Get<SceneItem>(a[0].UInt64Val);
-                (item.Position, item.Rotation, item.Scale) = ((a[1].FloatVal, a[2].FloatVal), a[3].FloatVal, (a[4].FloatVal, a[5].FloatVal));
-                (item.Alignment, item.BoundsType, item.Crop) = (a[6].UInt32Val, a[7].UInt32Val, a[8].UInt32Val);
-                item.Bounds = (a[9].FloatVal, a[10].FloatVal);
+                SceneItem item = Get<SceneItem>(args[0].UInt64Val);
+                (item.Position, item.Rotation, item.Scale) = ((args[1].FloatVal, args[2].FloatVal), args[3].FloatVal, (args[4].FloatVal, args[5].FloatVal));
+                (item.Alignment, item.BoundsType, item.Crop) = (args[6].UInt32Val, args[7].UInt32Val, args[8].UInt32Val);
+                item.Bounds = (args[9].FloatVal, args[10].FloatVal);
                 return Reply(Ok);
             }
             case "SceneItem.SetBoundsType":
-                Get<SceneItem>(a[0].UInt64Val).BoundsType = (uint)a[1].Int32Val;
+                Get<SceneItem>(args[0].UInt64Val).BoundsType = (uint)args[1].Int32Val;
                 return Reply(Ok);
             case "SceneItem.SetAlignment":
-                Get<SceneItem>(a[0].UInt64Val).Alignment = a[1].UInt32Val;
+                Get<SceneItem>(args[0].UInt64Val).Alignment = args[1].UInt32Val;
                 return Reply(Ok);
             case "SceneItem.SetScale":
-                Get<SceneItem>(a[0].UInt64Val).Scale = (a[1].FloatVal, a[2].FloatVal);
+                Get<SceneItem>(args[0].UInt64Val).Scale = (args[1].FloatVal, args[2].FloatVal);
                 return Reply(Ok);
             case "SceneItem.SetPosition":
-                Get<SceneItem>(a[0].UInt64Val).Position = (a[1].FloatVal, a[2].FloatVal);
+                Get<SceneItem>(args[0].UInt64Val).Position = (args[1].FloatVal, args[2].FloatVal);
                 return Reply(Ok);
 
             case "VideoEncoder.GetTypes":
                 return Reply(Ok, EncoderTypes.Select(IpcValue.FromString).ToArray());
             case "VideoEncoder.Create":
-                if (!EncoderTypes.Contains(a[0].StringVal))
-                    return Reply(Error, $"encoder type '{a[0].StringVal}' is not available");
-                return Reply(Ok, IpcValue.FromUInt64(Add(new VideoEncoder(a[0].StringVal!,
-                    JsonNode.Parse(a[2].StringVal!)!.AsObject()))));
+                if (!EncoderTypes.Contains(args[0].StringVal))
+                    return Reply(Error, $"encoder type '{args[0].StringVal}' is not available");
+                return Reply(Ok, IpcValue.FromUInt64(Add(new VideoEncoder(args[0].StringVal!,
+                    JsonNode.Parse(args[2].StringVal!)!.AsObject()))));
             case "AudioTrack.Create":
-                return Reply(Ok, IpcValue.FromUInt64(Add(new AudioTrack(a[0].UInt32Val, a[1].StringVal!))));
+                return Reply(Ok, IpcValue.FromUInt64(Add(new AudioTrack(args[0].UInt32Val, args[1].StringVal!))));
             case "AudioTrack.SetAtIndex":
-                Get<AudioTrack>(a[0].UInt64Val).Index = a[1].UInt32Val;
+                Get<AudioTrack>(args[0].UInt64Val).Index = args[1].UInt32Val;
                 return Reply(Ok);
 
             case "AdvancedRecording.Create":
                 return Reply(Ok, IpcValue.FromUInt64(Add(new Recording(Log))));
             case "AdvancedRecording.SetUseStreamEncoders":
-                Get<Recording>(a[0].UInt64Val).UseStreamEncoders = a[1].UInt32Val != 0;
+                Get<Recording>(args[0].UInt64Val).UseStreamEncoders = args[1].UInt32Val != 0;
                 return Reply(Ok);
             case "FileOutput.SetVideoCanvas":
-                Get<VideoContext>(a[1].UInt64Val);
-                Get<Recording>(a[0].UInt64Val).Canvas = a[1].UInt64Val;
+                Get<VideoContext>(args[1].UInt64Val);
+                Get<Recording>(args[0].UInt64Val).Canvas = args[1].UInt64Val;
                 return Reply(Ok);
             case "AdvancedRecording.SetVideoEncoder":
-                Get<VideoEncoder>(a[1].UInt64Val);
-                Get<Recording>(a[0].UInt64Val).Encoder = a[1].UInt64Val;
+                Get<VideoEncoder>(args[1].UInt64Val);
+                Get<Recording>(args[0].UInt64Val).Encoder = args[1].UInt64Val;
                 return Reply(Ok);
             case "AdvancedRecording.SetMixer":
-                Get<Recording>(a[0].UInt64Val).Mixer = a[1].UInt32Val;
+                Get<Recording>(args[0].UInt64Val).Mixer = args[1].UInt32Val;
                 return Reply(Ok);
             case "FileOutput.SetPath":
-                Get<Recording>(a[0].UInt64Val).Path = a[1].StringVal!;
+                Get<Recording>(args[0].UInt64Val).Path = args[1].StringVal!;
                 return Reply(Ok);
             case "FileOutput.SetFileFormat":
-                Get<Recording>(a[0].UInt64Val).FileFormat = a[1].StringVal!;
+                Get<Recording>(args[0].UInt64Val).FileFormat = args[1].StringVal!;
                 return Reply(Ok);
             case "FileOutput.SetFormat":
-                Get<Recording>(a[0].UInt64Val).Format = a[1].StringVal!;
+                Get<Recording>(args[0].UInt64Val).Format = args[1].StringVal!;
                 return Reply(Ok);
             case "FileOutput.SetMuxerSettings":
-                Get<Recording>(a[0].UInt64Val).MuxerSettings = a[1].StringVal!;
+                Get<Recording>(args[0].UInt64Val).MuxerSettings = args[1].StringVal!;
                 return Reply(Ok);
             case "AdvancedRecording.Start":
             {
-                Recording rec = Get<Recording>(a[0].UInt64Val);
+                Recording rec = Get<Recording>(args[0].UInt64Val);
                 if (rec.IsActive) return Reply(Error, "recording is already active");
                 rec.Start(FfmpegArguments(rec));
                 return Reply(Ok);
             }
             case "AdvancedRecording.Stop":
-                Get<Recording>(a[0].UInt64Val).Stop(force: a[1].UInt32Val != 0, waitMs: 0);
+                Get<Recording>(args[0].UInt64Val).Stop(force: args[1].UInt32Val != 0, waitMs: 0);
                 return Reply(Ok);
             case "AdvancedRecording.Query":
             {
-                (string Type, string Signal, int Code, string Error)? signal = Get<Recording>(a[0].UInt64Val).NextSignal();
-                return signal is { } s
+                return Get<Recording>(args[0].UInt64Val).NextSignal() is { } s
                     ? Reply(Ok, IpcValue.FromString(s.Type), IpcValue.FromString(s.Signal), IpcValue.FromInt32(s.Code), IpcValue.FromString(s.Error))
                     : Reply(Ok);
             }
             case "AdvancedRecording.Destroy":
-                Get<Recording>(a[0].UInt64Val).Stop(force: true, waitMs: 5000);
-                Remove<Recording>(a[0].UInt64Val);
+                Get<Recording>(args[0].UInt64Val).Stop(force: true, waitMs: 5000);
+                Remove<Recording>(args[0].UInt64Val);
                 return Reply(Ok);
         }
         throw new MissingMethodException($"Method {service}::{method} not found");
@@ -285,9 +284,9 @@ internal sealed class Engine
         // The top-most video capture of the scene on output channel 0 is what the canvas shows.
         Input? capture = null;
         if (_outputSources.TryGetValue(0, out ulong sceneUid) && _objects.GetValueOrDefault(sceneUid) is Scene scene)
-            capture = scene.Items.Select(i => _objects.GetValueOrDefault(i) as SceneItem)
-                .Select(i => i == null ? null : _objects.GetValueOrDefault(i.Source) as Input)
-                .LastOrDefault(s => s?.Id is "monitor_capture" or "window_capture" or "game_capture");
+            capture = scene.Items.Select(uid => _objects.GetValueOrDefault(uid) as SceneItem)
+                .Select(item => item == null ? null : _objects.GetValueOrDefault(item.Source) as Input)
+                .LastOrDefault(input => input?.Id is "monitor_capture" or "window_capture" or "game_capture");
         string? windowId = capture?.Id == "window_capture" ? FindXWindow(capture.Settings["window"]?.GetValue<string>() ?? "") : null;
         if (capture?.Id == "monitor_capture")
             args.AddRange(["-f", "x11grab", "-framerate", rate, "-i", display]);

@@ -20,7 +20,7 @@
 typedef struct { GUID fmtid; DWORD pid; } DEVPROPKEY;
 
 static const GUID KSCATEGORY_VIDEO_CAMERA = { 0xe5323777, 0xf976, 0x4f5b, { 0x9b, 0x55, 0xb9, 0x46, 0x99, 0xc4, 0x6e, 0x44 } };
-static const DEVPROPKEY DEVPKEY_FRIENDLY_NAME = { { 0x026e516e, 0xb814, 0x414b, { 0x83, 0xcd, 0x85, 0x6d, 0x6f, 0xef, 0x48, 0x22 } }, 2 };
+static const DEVPROPKEY DEVPKEY_DeviceInterface_FriendlyName = { { 0x026e516e, 0xb814, 0x414b, { 0x83, 0xcd, 0x85, 0x6d, 0x6f, 0xef, 0x48, 0x22 } }, 2 };
 
 typedef struct { int count; char **names; WCHAR **paths; } Cameras;
 
@@ -95,7 +95,7 @@ API DWORD CM_Get_Device_Interface_PropertyW(const WCHAR *path, const DEVPROPKEY 
     DWORD result = CR_SUCCESS;
     if (found < 0) {
         result = CR_NO_SUCH_DEVICE_INTERFACE;
-    } else if (memcmp(&key->fmtid, &DEVPKEY_FRIENDLY_NAME.fmtid, sizeof(GUID)) != 0 || key->pid != DEVPKEY_FRIENDLY_NAME.pid) {
+    } else if (memcmp(&key->fmtid, &DEVPKEY_DeviceInterface_FriendlyName.fmtid, sizeof(GUID)) != 0 || key->pid != DEVPKEY_DeviceInterface_FriendlyName.pid) {
         result = CR_NO_SUCH_VALUE;
     } else {
         size_t units;

@@ -98,12 +98,12 @@ int x_window_frame_rect(Display *d, Window w, int with_border, RECT *r)
     }
     XWindowAttributes a;
     if (!XGetWindowAttributes(d, frame, &a)) return 0;
-    int b = with_border ? 0 : a.border_width;
+    int inset = with_border ? 0 : a.border_width;
     int extra = with_border ? 2 * a.border_width : 0;
-    r->left = a.x + b;
-    r->top = a.y + b;
-    r->right = a.x + b + a.width + extra;
-    r->bottom = a.y + b + a.height + extra;
+    r->left = a.x + inset;
+    r->top = a.y + inset;
+    r->right = a.x + inset + a.width + extra;
+    r->bottom = a.y + inset + a.height + extra;
     return 1;
 }
 

@@ -5,17 +5,18 @@ using Xunit;
 namespace FenriNix.Tests;
 
 /// <summary>
-/// The recorder's capture, audio, webcam, preview, engine-failure and log jobs, each through the built
-/// program run as its parent app runs it, with the OBS engine stand-in installed into a temporary home.
+/// The recorder's capture, audio, webcam, preview, engine-failure and log-rotation features, each
+/// through the built program run as its parent app runs it, with the OBS engine stand-in installed
+/// into a temporary home.
 /// The engine stand-in logs every call it gets, so its log shows what the recorder resolved.
 /// </summary>
-public class RecorderJobTests : IDisposable
+public class RecorderFeatureTests : IDisposable
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("fenrinix-jobs-").FullName;
+    private readonly string _home = Directory.CreateTempSubdirectory("fenrinix-features-").FullName;
     private readonly string _output;
     private Process? _xterm;
 
-    public RecorderJobTests()
+    public RecorderFeatureTests()
     {
         RecordingEndToEndTests.Run("bash", Path.Combine(RecordingEndToEndTests.FindRepoRoot(), "stubs", "obs-studio-node", "install.sh"), _home);
         _output = Path.Combine(_home, "r.mp4");

@@ -13,9 +13,9 @@ internal static class AudioDevices
     private const uint DRV_QUERYFUNCTIONINSTANCEIDSIZE = 0x0812;
 
     [DllImport("winmm.dll")] private static extern uint waveInGetNumDevs();
-    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] private static extern uint waveInGetDevCapsW(UIntPtr p0, ref WAVEINCAPS p1, uint p2);
-    [DllImport("winmm.dll")] private static extern uint waveInMessage(IntPtr p0, uint p1, out uint p2, IntPtr p3);
-    [DllImport("winmm.dll")] private static extern uint waveInMessage(IntPtr p0, uint p1, byte[] p2, IntPtr p3);
+    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] private static extern uint waveInGetDevCapsW(UIntPtr uDeviceID, ref WAVEINCAPS pwic, uint cbwic);
+    [DllImport("winmm.dll")] private static extern uint waveInMessage(IntPtr hwi, uint uMsg, out uint dw1, IntPtr dw2);
+    [DllImport("winmm.dll")] private static extern uint waveInMessage(IntPtr hwi, uint uMsg, byte[] dw1, IntPtr dw2);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct WAVEINCAPS

@@ -15,9 +15,9 @@ internal static class WebcamDevices
     private const uint CR_SUCCESS = 0;
     private const uint CR_BUFFER_SMALL = 0x1A;
 
-    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_List_SizeW(out uint p0, ref Guid p1, string? p2, uint p3);
-    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_ListW(ref Guid p0, string? p1, char[] p2, uint p3, uint p4);
-    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_PropertyW(string p0, ref DEVPROPKEY p1, out uint p2, byte[]? p3, ref uint p4, uint p5);
+    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_List_SizeW(out uint pulLen, ref Guid InterfaceClassGuid, string? pDeviceID, uint ulFlags);
+    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_ListW(ref Guid InterfaceClassGuid, string? pDeviceID, char[] Buffer, uint BufferLen, uint ulFlags);
+    [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)] private static extern uint CM_Get_Device_Interface_PropertyW(string pszDeviceInterface, ref DEVPROPKEY PropertyKey, out uint PropertyType, byte[]? PropertyBuffer, ref uint PropertyBufferSize, uint ulFlags);
 
     private struct DEVPROPKEY { public Guid fmtid; public uint pid; }
 

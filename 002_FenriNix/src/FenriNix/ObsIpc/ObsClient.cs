@@ -167,18 +167,18 @@ internal class ObsClient : IDisposable
     public ulong CreateVideoContext(
         int baseWidth, int baseHeight,
         int outputWidth, int outputHeight,
-        int fpsFps,
-        int fpsLow = 1)
+        int fpsNum,
+        int fpsDen = 1)
     {
         // The uid comes from AddVideoContext and must be sent again as the last SetVideoContext
         // argument, so the settings go to this context.
         ulong uid = Uid(CallOsn("Video", "AddVideoContext"));
 
-        // Argument order is positional on the wire: fps, fpsLow, base size, output size, five zero
+        // Argument order is positional on the wire: fpsNum, fpsDen, base size, output size, five zero
         // fields, then the context id. Reordering sends values to the wrong fields.
         CallOsn("Video", "SetVideoContext",
-            IpcValue.FromUInt32((uint)fpsFps),       // fpsFps
-            IpcValue.FromUInt32((uint)fpsLow),       // fpsLow
+            IpcValue.FromUInt32((uint)fpsNum),       // fpsNum
+            IpcValue.FromUInt32((uint)fpsDen),       // fpsDen
             IpcValue.FromUInt32((uint)baseWidth),    // baseWidth
             IpcValue.FromUInt32((uint)baseHeight),   // baseHeight
             IpcValue.FromUInt32((uint)outputWidth),  // outputWidth
@@ -204,16 +204,16 @@ internal class ObsClient : IDisposable
     /// Creates a "canvas" display attached to a video context, then sizes,
     /// positions and configures it.
     /// </summary>
-    public void CreateCanvasDisplay(ulong videoContext, string name, ulong windowHandle, int width, int height)
+    public void CreateCanvasDisplay(ulong windowHandle, string name, ulong videoContext, int width, int height)
     {
         // The window handle is passed as a 64-bit value so a native HWND fits on either pointer
         // size.
         CallOsn("Display", "OBS_content_createDisplay",
-            IpcValue.FromUInt64(videoContext),
+            IpcValue.FromUInt64(windowHandle),
             IpcValue.FromString(name),
             IpcValue.FromInt32(0),
             IpcValue.FromInt32(0),
-            IpcValue.FromUInt64(windowHandle));
+            IpcValue.FromUInt64(videoContext));
 
         CallOsn("Display", "OBS_content_resizeDisplay",
             IpcValue.FromString(name),
@@ -346,11 +346,11 @@ internal class ObsClient : IDisposable
             IpcValue.FromUInt64(sourceUid));
     }
 
-    public void SetInputVolume(ulong inputUid, float volumedB)
+    public void SetInputVolume(ulong inputUid, float volume)
     {
         CallOsn("Input", "SetVolume",
             IpcValue.FromUInt64(inputUid),
-            IpcValue.FromDouble(volumedB));
+            IpcValue.FromDouble(volume));
     }
 
     /// <summary>
@@ -390,11 +390,11 @@ internal class ObsClient : IDisposable
         return types;
     }
 
-    public void ConfigureAudioTrack(int trackIndex, string name, int mixerIndex = 1)
+    public void ConfigureAudioTrack(int bitrate, string name, int mixerIndex = 1)
     {
         // The track uid returned by Create is what SetAtIndex binds to the mixer index.
         ulong auduid = Uid(CallOsn("AudioTrack", "Create",
-            IpcValue.FromUInt32((uint)trackIndex),
+            IpcValue.FromUInt32((uint)bitrate),
             IpcValue.FromString(name)));
         CallOsn("AudioTrack", "SetAtIndex",
             IpcValue.FromUInt64(auduid),
