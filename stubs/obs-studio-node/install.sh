@@ -6,7 +6,7 @@ set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 TARGET="${1:?usage: install.sh HOME}/obs-studio-node"
 OUT="$HERE/bin/standin"
-IPC="$HERE/../../002_FenriNix/src/FenriNix/ObsIpc"
+IPC="$HERE/../../FenriNix/src/FenriNix/ObsIpc"
 
 # Test classes install into their homes at once: one install at a time, so none copies a file that
 # another's build is still writing.
