@@ -393,11 +393,11 @@ internal class ObsClient : IDisposable
     public void ConfigureAudioTrack(int bitrate, string name, int mixerIndex = 1)
     {
         // The track uid returned by Create is what SetAtIndex binds to the mixer index.
-        ulong auduid = Uid(CallOsn("AudioTrack", "Create",
+        ulong trackUid = Uid(CallOsn("AudioTrack", "Create",
             IpcValue.FromUInt32((uint)bitrate),
             IpcValue.FromString(name)));
         CallOsn("AudioTrack", "SetAtIndex",
-            IpcValue.FromUInt64(auduid),
+            IpcValue.FromUInt64(trackUid),
             IpcValue.FromUInt32((uint)mixerIndex));
     }
 
@@ -408,7 +408,7 @@ internal class ObsClient : IDisposable
         return Uid(CallOsn("AdvancedRecording", "Create"));
     }
 
-    public void ConfigureRecording(ulong recUid, string filePath, string fileFormat,
+    public void ConfigureRecording(ulong recUid, string folderPath, string fileFormat,
                                    string format, ulong videoEncUid,
                                    ulong videoCanvasUid, uint mixerIdx)
     {
@@ -432,7 +432,7 @@ internal class ObsClient : IDisposable
 
         CallOsn("FileOutput", "SetPath",
             IpcValue.FromUInt64(recUid),
-            IpcValue.FromString(filePath));
+            IpcValue.FromString(folderPath));
 
         CallOsn("FileOutput", "SetFileFormat",
             IpcValue.FromUInt64(recUid),
